@@ -1,0 +1,16 @@
+using System.Security.Cryptography;
+using SprightlySoft.AWS.S3;
+
+
+
+namespace S3Sync
+{
+        class BucketItemObject
+        {
+        #region Fields
+            public long Size;
+            public string ETag;
+        #endregion
+
+        }
+}

@@ -1,0 +1,710 @@
+using System;
+using System.Web;
+using System.Xml.XPath;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using SprightlySoftAWS;
+using System.ComponentModel;
+using Microsoft.VisualBasic.FileIO;
+using SearchOption = System.IO.SearchOption;
+using Alphaleonis.Win32.Filesystem;
+
+namespace S3Sync
+{
+    partial class Program
+    {
+        private static void ProcessUploadsAndDownloads(ref SortedDictionary<string, object> UploadSortedDictionary, ref SortedDictionary<string, object> DownloadSortedDictionary, ref SortedDictionary<string, object> RenameForBackupLocalSortedDictionary, ref SortedDictionary<string, object> RenameForBackupRemoteSortedDictionary)
+        {
+            //Create background threads for uploads
+            UploadTransferThreadsArray = new TransferThreadObject[UploadThreads];
+            for (int ThreadIndex = 0; ThreadIndex < UploadThreads; ThreadIndex++)
+            {
+                UploadTransferThreadsArray[ThreadIndex] = new TransferThreadObject();
+            }
+            UploadBackgroundWorkers = new System.ComponentModel.BackgroundWorker[UploadThreads];
+            for (int ThreadIndex = 0; ThreadIndex < UploadThreads; ThreadIndex++)
+            {
+                //Create background thread for upload
+                UploadBackgroundWorkers[ThreadIndex] = new BackgroundWorker();
+                UploadBackgroundWorkers[ThreadIndex].RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+                {
+                    if (e.Error != null)
+                    {
+                        WriteToLogForConsole("***Error, uploading item failed.", 1);
+                        WriteToLogForConsole(e.Error.Message, 1);
+                        WriteToLogForConsole("Canceling sync.", 1);
+                        ExitCode = -1;
+                    }
+                });
+                UploadBackgroundWorkers[ThreadIndex].DoWork += new System.ComponentModel.DoWorkEventHandler(delegate(object sender, System.ComponentModel.DoWorkEventArgs e)
+                {
+                    Hashtable MyHashtable = (System.Collections.Hashtable)e.Argument;
+                    e.Result = MyHashtable;
+
+                    int WorkerThreadIndex = (int)MyHashtable["ThreadIndex"];
+                    string LocalFileName = (String)MyHashtable["LocalFileName"];
+                    Dictionary<String, Object> ItemPropertiesDictionary = (Dictionary<String, Object>)MyHashtable["PropertiesDictionary"];
+
+                    Dictionary<String, Object> RemotePropertiesDictionary = new Dictionary<String, Object>();
+
+                    string MyKeyName = ConvertLocalPathToKeyName(LocalFileName);
+
+                    String SizeString = "";
+                    if (ItemPropertiesDictionary.ContainsKey("Size"))
+                        SizeString = "   Size=" + FormatByteSize(Convert.ToInt64(ItemPropertiesDictionary["Size"]));
+                    WriteToLogForConsole("Uploading item " + Convert.ToInt32(MyHashtable["UploadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["UploadCount"]).ToString("N0") + "   KeyName=" + MyKeyName + SizeString, 1);
+                    ProgressUpdateShown = DateTime.MinValue;
+                    bool Successful = false;
+                    String OutputMessage = "";
+                    String ErrorMessage = "";
+                    int ExitCodeErrorCode = 0;
+                    bool IsErrorWarning = false;
+                    try
+                    {
+                        Successful = UploadItem(MyKeyName, LocalFileName, WorkerThreadIndex, ItemPropertiesDictionary, ref RemotePropertiesDictionary, ref OutputMessage, ref ErrorMessage, ref ExitCodeErrorCode);
+                    }
+                    catch (Exception excp)
+                    {
+                        ErrorMessage = excp.Message;
+                        IsErrorWarning = true;
+                    }
+                    WriteToLogForConsole(OutputMessage, 3);
+                    if (Successful)
+                    {
+                        if (!RemotePropertiesDictionary.ContainsKey("LastModified"))
+                            PopulateRemotePropertiesDictionary(MyKeyName, ref RemotePropertiesDictionary);
+                        //If item was successfully uploaded, add info to CurrentState
+                        lock (LogLockObject)
+                        {
+                            if (CurrentStateRemoteDictionary.ContainsKey(MyKeyName))
+                                CurrentStateRemoteDictionary.Remove(MyKeyName);
+                            CurrentStateRemoteDictionary.Add(MyKeyName, RemotePropertiesDictionary);
+                            CurrentStateRemoteLastUpdatedDateTime = DateTime.Now;
+                        }
+                    }
+                    else
+                    {
+                        if (OutputLevel < 3)
+                            WriteToLogForConsole(OutputMessage, 1);
+                        if (IsErrorWarning && SyncDirection != "bidirectional") //warning
+                        {
+                            WriteToLogForConsole("***Warning, uploading item failed.   " + Convert.ToInt32(MyHashtable["UploadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["UploadCount"]).ToString("N0") + "   KeyName=" + MyKeyName, 1);
+                            WriteToLogForConsole(ErrorMessage, 1);
+                            if (ExitCode == 0)
+                                ExitCode = -2;
+                        }
+                        else
+                        {
+                            if ((SyncDirection == "upload" || SyncDirection == "bidirectional") && ExitCodeErrorCode == 1123) //warning
+                            {
+                                WriteToLogForConsole("***Warning, uploading item failed.   " + Convert.ToInt32(MyHashtable["UploadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["UploadCount"]).ToString("N0") + "   KeyName=" + MyKeyName, 1);
+                                WriteToLogForConsole(ErrorMessage, 1);
+                                if (ExitCode == 0)
+                                    ExitCode = -2;
+                            }
+                            else //error
+                            {
+                                WriteToLogForConsole("***Error, uploading item failed.   " + Convert.ToInt32(MyHashtable["UploadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["UploadCount"]).ToString("N0") + "   KeyName=" + MyKeyName, 1);
+                                WriteToLogForConsole(ErrorMessage, 1);
+                                WriteToLogForConsole("Canceling sync.", 1);
+                                ExitCode = -1;
+                            }
+                        }
+                    }
+
+                    UploadTransferThreadsArray[WorkerThreadIndex].TransferThreadInProgress = false;
+                });
+            }
+
+            //Create background threads for downloads
+            DownloadTransferThreadsArray = new TransferThreadObject[DownloadThreads];
+            for (int ThreadIndex = 0; ThreadIndex < DownloadThreads; ThreadIndex++)
+            {
+                DownloadTransferThreadsArray[ThreadIndex] = new TransferThreadObject();
+            }
+            DownloadBackgroundWorkers = new System.ComponentModel.BackgroundWorker[DownloadThreads];
+            for (int ThreadIndex = 0; ThreadIndex < DownloadThreads; ThreadIndex++)
+            {
+                //Create background thread for download
+                DownloadBackgroundWorkers[ThreadIndex] = new BackgroundWorker();
+                DownloadBackgroundWorkers[ThreadIndex].RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+                {
+                    if (e.Error != null)
+                    {
+                        WriteToLogForConsole("***Error, downloading item failed.", 1);
+                        WriteToLogForConsole(e.Error.Message, 1);
+                        WriteToLogForConsole("Canceling sync.", 1);
+                        ExitCode = -1;
+                    }
+                });
+                DownloadBackgroundWorkers[ThreadIndex].DoWork += new System.ComponentModel.DoWorkEventHandler(delegate(object sender, System.ComponentModel.DoWorkEventArgs e)
+                {
+                    Hashtable MyHashtable = (System.Collections.Hashtable)e.Argument;
+
+                    int WorkerThreadIndex = (int)MyHashtable["ThreadIndex"];
+                    string MyKeyName = (String)MyHashtable["S3KeyName"];
+                    Dictionary<String, Object> ItemPropertiesDictionary = (Dictionary<String, Object>)MyHashtable["PropertiesDictionary"];
+
+                    Dictionary<String, Object> LocalPropertiesDictionary = new Dictionary<String, Object>();
+
+                    string MyLocalFile = ConvertKeyNameToLocalPath(MyKeyName);
+
+                    String SizeString = "";
+                    if (ItemPropertiesDictionary.ContainsKey("Size"))
+                        SizeString = "   Size=" + FormatByteSize(Convert.ToInt64(ItemPropertiesDictionary["Size"]));
+                    WriteToLogForConsole("Downloading item " + Convert.ToInt32(MyHashtable["DownloadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["DownloadCount"]).ToString("N0") + "   KeyName=" + MyKeyName + SizeString, 1);
+                    ProgressUpdateShown = DateTime.MinValue;
+                    bool Successful = false;
+                    Successful = DownloadItem(MyKeyName, MyLocalFile, WorkerThreadIndex, ref LocalPropertiesDictionary);
+
+                    if (Successful)
+                    {
+                        //If item was successfully downloaded, add info to CurrentState
+                        lock (LogLockObject)
+                        {
+                            if (CurrentStateLocalDictionary.ContainsKey(MyLocalFile))
+                                CurrentStateLocalDictionary.Remove(MyLocalFile);
+                            CurrentStateLocalDictionary.Add(MyLocalFile, LocalPropertiesDictionary);
+                            CurrentStateLocalLastUpdatedDateTime = DateTime.Now;
+                        }
+                    }
+                    
+                    DownloadTransferThreadsArray[WorkerThreadIndex].TransferThreadInProgress = false;
+                });
+            }
+
+            int UploadCount = 0;
+            int UploadTotalCount = UploadSortedDictionary.Count + RenameForBackupLocalSortedDictionary.Count;
+            Dictionary<string, object> PropertiesDictionary;
+
+            int DownloadCount = 0;
+            int DownloadTotalCount = DownloadSortedDictionary.Count + RenameForBackupRemoteSortedDictionary.Count;
+
+            DateTime GlacierJobStartTime = DateTime.Now;
+            DateTime GlacierRecheckDateTime;
+
+            SortedDictionary<string, object> DownloadAvailableSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
+            SortedDictionary<string, object> DownloadGlacierPendingSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
+
+            var MySortedDictionaryRemote = new SortedDictionary<string, object>(RenameForBackupRemoteSortedDictionary, StringComparer.OrdinalIgnoreCase);
+            var MySortedDictionaryLocal = new SortedDictionary<string, object>(RenameForBackupLocalSortedDictionary, StringComparer.OrdinalIgnoreCase);
+
+            //Restore Glacier files if requested
+            if (DownloadSortedDictionary.Count > 0)
+            {
+                bool FoundGlacier = false;
+                foreach (KeyValuePair<string, object> MyKeyValuePair in DownloadSortedDictionary)
+                {
+                    PropertiesDictionary = (Dictionary<String, Object>)MyKeyValuePair.Value;
+                    if (!MyKeyValuePair.Key.EndsWith(LocalFolderDelimiter) && PropertiesDictionary["StorageClass"].ToString() == "GLACIER")
+                    {
+                        FoundGlacier = true;
+                        break;
+                    }
+                }
+                if (FoundGlacier)
+                    WriteToLog("Restoring Glacier files.", 1);
+
+                var MyCancellationTokenSource = new CancellationTokenSource();
+                var MyParallelOptions = new ParallelOptions();
+                MyParallelOptions.CancellationToken = MyCancellationTokenSource.Token;
+                MyParallelOptions.MaxDegreeOfParallelism = 8;
+                Parallel.ForEach(DownloadSortedDictionary, MyParallelOptions, (MyKeyValuePair, MyParallelLoopState) =>
+                {
+                    Dictionary<String, Object> DownloadPropertiesDictionary = (Dictionary<String, Object>)MyKeyValuePair.Value;
+                    if (!MyKeyValuePair.Key.EndsWith(LocalFolderDelimiter) && DownloadPropertiesDictionary["StorageClass"].ToString() == "GLACIER")
+                    {
+                        REST MyREST = new REST();
+                        SprightlySoftAWS.S3.CalculateHash MyCalculateHash = new SprightlySoftAWS.S3.CalculateHash();
+
+                        String RequestURL;
+                        String RequestMethod;
+                        bool RequestSuccessful;
+                        int RequestLastStatusCode = 0;
+                        String RequestLastStatusDescription = "";
+                        String RequestLastResponseString = "";
+                        Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
+                        int RequestLastHttpStatusCode = 0;
+                        string RequestLastHttpStatusDescription = "";
+                        Dictionary<string, string> RequestLastHttpResponseHeaders = new Dictionary<string, string>();
+                        string RequestLastHttpResponseString = "";
+
+                        String RequestFailureData = "";
+                        string BodyString;
+
+                        Dictionary<String, String> RestoreHeaders = new Dictionary<string, string>();
+
+                        WriteToLog("   Restoring Glacier file.  KeyName=" + MyKeyValuePair.Key, 1);
+
+                        RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key, "");
+                        RequestMethod = "HEAD";
+                        RequestHeaders = new Dictionary<string, string>();
+                        if (!MyKeyValuePair.Key.EndsWith(S3FolderDelimiter))
+                            foreach (var MyUploadHeadersDictionaryKeyValuePair in UploadHeadersDictionary)
+                                if (MyUploadHeadersDictionaryKeyValuePair.Key.StartsWith("x-amz-server-side-encryption-customer"))
+                                    RequestHeaders.Add(MyUploadHeadersDictionaryKeyValuePair.Key, MyUploadHeadersDictionaryKeyValuePair.Value);
+                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                        WriteToLog(RequestLastResponseString, 3);
+                        if (RequestSuccessful)
+                        {
+                            if (RequestLastHttpResponseHeaders.ContainsKey("x-amz-restore"))
+                            {
+                                if (RequestLastHttpResponseHeaders["x-amz-restore"].Contains("ongoing-request=\"true\""))
+                                {
+                                    lock (LogLockObject)
+                                    {
+                                        // add object key and value to the Glacier Pending SortedDictionary
+                                        DownloadGlacierPendingSortedDictionary.Add(MyKeyValuePair.Key, MyKeyValuePair.Value);
+                                    }
+                                }
+                                else
+                                {
+                                    lock (LogLockObject)
+                                    {
+                                        // add object key and value to the Available SortedDictionary
+                                        DownloadAvailableSortedDictionary.Add(MyKeyValuePair.Key, MyKeyValuePair.Value);
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key, "?restore");
+                                RequestMethod = "POST";
+
+                                BodyString = "<RestoreRequest xmlns=\"http://s3.amazonaws.com/doc/2006-3-01\">" + Environment.NewLine;
+                                BodyString = BodyString + "<Days>2</Days>" + Environment.NewLine;
+                                BodyString += "</RestoreRequest>";
+
+                                RestoreHeaders = new Dictionary<string, string>();
+                                RestoreHeaders.Add("Content-MD5", MyCalculateHash.CalculateMD5FromString(BodyString));
+
+                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                WriteToLog(RequestLastResponseString, 3);
+                                if (RequestSuccessful || (RequestLastHttpStatusCode == 409 && RequestLastHttpResponseString.Contains("RestoreAlreadyInProgress")))
+                                {
+                                    lock (LogLockObject)
+                                    {
+                                        // add object key and value to the Glacier Pending SortedDictionary
+                                        DownloadGlacierPendingSortedDictionary.Add(MyKeyValuePair.Key, MyKeyValuePair.Value);
+                                    }
+                                }
+                                else
+                                {
+                                    WriteToLog("   ***Error, requesting restore from Glacier failed.", 1);
+                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                    WriteToLog(RequestFailureData, 1);
+                                    WriteToLog("   Canceling sync.", 1);
+                                    ExitCode = -1;
+                                    MyParallelLoopState.Break();
+                                }
+                            }
+                        }
+                        else
+                        {
+                            WriteToLog("   ***Error, getting the Glacier restore status failed.", 1);
+                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                            WriteToLog(RequestFailureData, 1);
+                            WriteToLog("   Canceling sync.", 1);
+                            ExitCode = -1;
+                            MyParallelLoopState.Break();
+                        }
+                    }
+                    else
+                    {
+                        lock (LogLockObject)
+                        {
+                            // file is not in Glacier so add it to DownloadAvailableSortedDictionary
+                            DownloadAvailableSortedDictionary.Add(MyKeyValuePair.Key, MyKeyValuePair.Value);
+                        }
+                    }
+                });
+            }
+
+            // set DateTime to start of the Glacier job loop
+            GlacierRecheckDateTime = DateTime.Now;
+            while (UploadSortedDictionary.Count > 0 | DownloadAvailableSortedDictionary.Count > 0 | DownloadGlacierPendingSortedDictionary.Count > 0)
+            {
+                {
+                    if (ExitCode == -1)
+                        break;
+
+                    // recheck Glacier flagged files for completion 
+                    if (DownloadGlacierPendingSortedDictionary.Count > 0)
+                    {
+                        TimeSpan GlaciertimeSpan = DateTime.Now.Subtract(GlacierRecheckDateTime);
+                        if (GlaciertimeSpan.TotalSeconds > GlacierRecheckWaitSeconds)
+                        {
+                            WriteToLog("Checking if Glacier restore is complete.", 1);
+                            var MyCancellationTokenSource = new CancellationTokenSource();
+                            var MyParallelOptions = new ParallelOptions();
+                            MyParallelOptions.CancellationToken = MyCancellationTokenSource.Token;
+                            MyParallelOptions.MaxDegreeOfParallelism = 8;
+                            Parallel.ForEach(DownloadGlacierPendingSortedDictionary, MyParallelOptions, (MyKeyValuePair, MyParallelLoopState) =>
+                            {
+                                Dictionary<String, Object> DownloadPropertiesDictionary = (Dictionary<String, Object>)MyKeyValuePair.Value;
+
+                                REST MyREST = new REST();
+                                SprightlySoftAWS.S3.CalculateHash MyCalculateHash = new SprightlySoftAWS.S3.CalculateHash();
+
+                                String RequestURL;
+                                String RequestMethod;
+                                bool RequestSuccessful;
+                                int RequestLastStatusCode = 0;
+                                String RequestLastStatusDescription = "";
+                                String RequestLastResponseString = "";
+                                Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
+                                int RequestLastHttpStatusCode = 0;
+                                string RequestLastHttpStatusDescription = "";
+                                Dictionary<string, string> RequestLastHttpResponseHeaders = new Dictionary<string, string>();
+                                string RequestLastHttpResponseString = "";
+
+                                String RequestFailureData = "";
+                                string BodyString;
+
+                                Dictionary<String, String> RestoreHeaders = new Dictionary<string, string>();
+
+
+                                RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key, "");
+                                RequestMethod = "HEAD";
+                                RequestHeaders = new Dictionary<string, string>();
+                                if (!MyKeyValuePair.Key.EndsWith(S3FolderDelimiter))
+                                    foreach (var MyUploadHeadersDictionaryKeyValuePair in UploadHeadersDictionary)
+                                        if (MyUploadHeadersDictionaryKeyValuePair.Key.StartsWith("x-amz-server-side-encryption-customer"))
+                                            RequestHeaders.Add(MyUploadHeadersDictionaryKeyValuePair.Key, MyUploadHeadersDictionaryKeyValuePair.Value);
+                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                WriteToLog(RequestLastResponseString, 3);
+                                if (RequestSuccessful)
+                                {
+                                    if (RequestLastHttpResponseHeaders.ContainsKey("x-amz-restore"))
+                                    {
+                                        if (RequestLastHttpResponseHeaders["x-amz-restore"].Contains("ongoing-request=\"true\""))
+                                        {
+                                            //Nothing to do, restore request still in progress
+                                        }
+                                        else
+                                        {
+                                            lock (LogLockObject)
+                                            {
+                                                // add object key and value to the Available SortedDictionary
+                                                DownloadAvailableSortedDictionary.Add(MyKeyValuePair.Key, MyKeyValuePair.Value);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key, "?restore");
+                                        RequestMethod = "POST";
+
+                                        BodyString = "<RestoreRequest xmlns=\"http://s3.amazonaws.com/doc/2006-3-01\">" + Environment.NewLine;
+                                        BodyString = BodyString + "<Days>2</Days>" + Environment.NewLine;
+                                        BodyString += "</RestoreRequest>";
+
+                                        RestoreHeaders = new Dictionary<string, string>();
+                                        RestoreHeaders.Add("Content-MD5", MyCalculateHash.CalculateMD5FromString(BodyString));
+
+                                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                        WriteToLog(RequestLastResponseString, 3);
+                                        if (RequestSuccessful)
+                                        {
+                                            //Nothing to do, request for restore has been made
+                                        }
+                                        else if (RequestLastHttpStatusCode == 409 && RequestLastHttpResponseString.Contains("RestoreAlreadyInProgress"))
+                                        {
+                                            //Nothing to do, request for restore has been made
+                                        }
+                                        else
+                                        {
+                                            WriteToLogForConsole("   ***Error, requesting restore from Glacier failed.", 1);
+                                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                            WriteToLogForConsole(RequestFailureData, 1);
+                                            WriteToLogForConsole("   Canceling sync.", 1);
+                                            ExitCode = -1;
+                                            MyParallelLoopState.Break();
+                                        }
+                                    }
+
+                                }
+                                else
+                                {
+                                    WriteToLogForConsole("   ***Error, getting the Glacier restore status failed.", 1);
+                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                    WriteToLogForConsole(RequestFailureData, 1);
+                                    WriteToLogForConsole("   Canceling sync.", 1);
+                                    ExitCode = -1;
+                                    MyParallelLoopState.Break();
+                                }
+                            });
+                            // remove restored Glacier objects from the pending list
+                            foreach (KeyValuePair<string, object> item in DownloadAvailableSortedDictionary)
+                            {
+                                if (DownloadGlacierPendingSortedDictionary.ContainsKey(item.Key))
+                                    DownloadGlacierPendingSortedDictionary.Remove(item.Key);
+                            }
+
+                            // set time for next recheck time 
+                            GlacierRecheckDateTime = DateTime.Now;
+                        }
+                    }
+                }
+
+                if (ExitCode == -1)
+                    break;
+
+                int ThreadsUploadingWholeFileCount = 0;
+                int ThreadsUploadingMultipartFilePartCount = 0;
+                int MultipartPartsRemaining = 0;
+                bool AllMultipartThreadsAreActive = true;
+
+                if (UploadSortedDictionary.Count > 0)
+                {
+                    lock (UploadThreadsLockObject) //protect access to UploadTransferThreadsArray which must be updated atomically by UploadIndex threads
+                    {
+                        //Check status of uploads
+                        for (int UploadIndex = 0; UploadIndex < UploadThreads; UploadIndex++)
+                        {
+                            if (UploadTransferThreadsArray[UploadIndex].TransferThreadInProgress | UploadBackgroundWorkers[UploadIndex].IsBusy)
+                            {
+                                if (UploadTransferThreadsArray[UploadIndex].IsMultipartUpload)
+                                {
+                                    if (!UploadTransferThreadsArray[UploadIndex].MultipartInitialized)
+                                    {
+                                        AllMultipartThreadsAreActive = false;
+                                    }
+                                    else
+                                    {
+                                        MultipartPartsRemaining = MultipartPartsRemaining + UploadTransferThreadsArray[UploadIndex].MultipartRemaining;
+                                        for (int PartThreadIndex = 0; PartThreadIndex < MultipartThreads; PartThreadIndex++)
+                                        {
+                                            if (UploadTransferThreadsArray[UploadIndex].MultipartThreadObjectArray[PartThreadIndex].MultipartThreadInProgress)
+                                            {
+                                                ThreadsUploadingMultipartFilePartCount++;
+                                            }
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    ThreadsUploadingWholeFileCount++;
+                                }
+                            }
+                        }
+
+                        //If a thread is available and ready for another file, queue up the next file
+                        if (AllMultipartThreadsAreActive)
+                        {
+                            if (MultipartPartsRemaining + ThreadsUploadingWholeFileCount + ThreadsUploadingMultipartFilePartCount >= UploadThreads)
+                                AllMultipartThreadsAreActive = false;
+                        }
+
+                        if (AllMultipartThreadsAreActive)
+                        {
+                            for (int UploadIndex = 0; UploadIndex < UploadThreads; UploadIndex++)
+                            {
+                                if (!UploadTransferThreadsArray[UploadIndex].TransferThreadInProgress && !UploadBackgroundWorkers[UploadIndex].IsBusy)
+                                {
+                                    //Queue up the next file to transfer
+                                    foreach (KeyValuePair<string, object> myKeyValuePair in UploadSortedDictionary)
+                                    {
+                                        UploadCount++;
+                                        PropertiesDictionary = (Dictionary<String, Object>)(myKeyValuePair.Value);
+                                        UploadTransferThreadsArray[UploadIndex] = new TransferThreadObject();
+                                        UploadTransferThreadsArray[UploadIndex].KeyName = myKeyValuePair.Key;
+                                        UploadTransferThreadsArray[UploadIndex].TransferThreadInProgress = true;
+                                        UploadTransferThreadsArray[UploadIndex].TransferIndex = UploadCount;
+                                        if (PropertiesDictionary.ContainsKey("Size") &&
+                                            Convert.ToInt64(PropertiesDictionary["Size"]) > MultipartPartSizeBytes &&
+                                            UseMultipartUpload)
+                                        {
+                                            //Large file, use multipart upload
+                                            UploadTransferThreadsArray[UploadIndex].IsMultipartUpload = true;
+                                            UploadTransferThreadsArray[UploadIndex].MultipartCount = (int)Math.Ceiling(Convert.ToDouble(PropertiesDictionary["Size"]) / Convert.ToDouble(MultipartPartSizeBytes));
+                                            UploadTransferThreadsArray[UploadIndex].MultipartRemaining = UploadTransferThreadsArray[UploadIndex].MultipartCount;
+                                        }
+
+                                        //Rename remote file if necessary
+                                        string MyKeyName_local = ConvertLocalPathToKeyName(myKeyValuePair.Key);
+                                        if (MySortedDictionaryRemote.ContainsKey(MyKeyName_local))
+                                        {
+                                            if (!RenameForBackupRemoteSortedDictionary.ContainsKey(MyKeyName_local) && MySortedDictionaryRemote.ContainsKey(MyKeyName_local))
+                                            {
+                                                MyKeyName_local = GetKeyNameFromSortedDictionaryIgnoreCase(MyKeyName_local, ref RenameForBackupRemoteSortedDictionary);  //special case for ignore key case
+                                            }
+                                            UploadTransferThreadsArray[UploadIndex].Message = "Renaming remote file.";
+                                            String MyNewKeyName = MyKeyName_local + " (S3 - " + ProgramExecuteDateTime.ToString("yyyy-MM-dd HH.mm.ss") + ")" + MyFileSystemCaller.GetExtension(myKeyValuePair.Key);
+                                            bool ReturnValue;
+                                            String RenameMessage = "";
+                                            WriteToLogForConsole("Renaming file on S3.   KeyName=" + MyKeyName_local + "   NewKeyName=" + MyNewKeyName, 1);
+                                            ReturnValue = RenameS3File(MyKeyName_local, MyNewKeyName, ref RenameMessage);
+                                            if (ReturnValue)
+                                            {
+                                                DownloadAvailableSortedDictionary.Add(MyNewKeyName, RenameForBackupRemoteSortedDictionary[MyKeyName_local]);
+                                            }
+                                            else
+                                            {
+                                                WriteToLogForConsole("***Error renaming file on S3.   KeyName=" + ConvertLocalPathToKeyName(myKeyValuePair.Key) + "   NewKeyName=" + MyNewKeyName, 1);
+                                                WriteToLogForConsole(RenameMessage, 1);
+                                                WriteToLogForConsole("Canceling sync.", 1);
+                                                ExitCode = -1;
+                                                UploadTransferThreadsArray[UploadIndex] = new TransferThreadObject();
+                                                break;
+                                            }
+                                        }
+                                        UploadTransferThreadsArray[UploadIndex].Message = "Initiating upload.";
+                                        Hashtable MyHashtable = new Hashtable();
+                                        MyHashtable.Add("LocalFileName", myKeyValuePair.Key);
+                                        MyHashtable.Add("PropertiesDictionary", PropertiesDictionary);
+                                        MyHashtable.Add("ThreadIndex", UploadIndex);
+                                        MyHashtable.Add("UploadIndex", UploadCount);
+                                        MyHashtable.Add("UploadCount", UploadTotalCount);
+                                        UploadBackgroundWorkers[UploadIndex].RunWorkerAsync(MyHashtable);
+                                        UploadSortedDictionary.Remove(myKeyValuePair.Key);
+                                        break; //upload only one file then go to next
+                                    }
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+
+                if (DownloadAvailableSortedDictionary.Count > 0)
+                {
+                    for (int DownloadIndex = 0; DownloadIndex < DownloadThreads; DownloadIndex++)
+                    {
+                        if (!DownloadTransferThreadsArray[DownloadIndex].TransferThreadInProgress && !DownloadBackgroundWorkers[DownloadIndex].IsBusy)
+                        {
+                            //Queue up the next file to transfer
+                            foreach (KeyValuePair<string, object> myKeyValuePair in DownloadAvailableSortedDictionary)
+                            {
+                                DownloadCount++;
+                                PropertiesDictionary = (Dictionary<String, Object>)(myKeyValuePair.Value);
+                                DownloadTransferThreadsArray[DownloadIndex] = new TransferThreadObject();
+                                DownloadTransferThreadsArray[DownloadIndex].KeyName = myKeyValuePair.Key;
+                                DownloadTransferThreadsArray[DownloadIndex].TransferThreadInProgress = true;
+                                DownloadTransferThreadsArray[DownloadIndex].TransferIndex = DownloadCount;
+
+                                //Rename local file if necessary
+                                string myFilePath_local = ConvertKeyNameToLocalPath(myKeyValuePair.Key);
+                                if (MySortedDictionaryLocal.ContainsKey(myFilePath_local))
+                                {
+                                    if (!RenameForBackupLocalSortedDictionary.ContainsKey(myFilePath_local) && MySortedDictionaryLocal.ContainsKey(myFilePath_local))
+                                    {
+                                        myFilePath_local = GetKeyNameFromSortedDictionaryIgnoreCase(myFilePath_local, ref RenameForBackupLocalSortedDictionary);  //special case for ignore key case
+                                    }
+                                    DownloadTransferThreadsArray[DownloadIndex].Message = "Renaming local file.";
+                                    String MyNewFileName = myFilePath_local + " (" + Environment.MachineName + " - " + ProgramExecuteDateTime.ToString("yyyy-MM-dd HH.mm.ss") + ")" + MyFileSystemCaller.GetExtension(myKeyValuePair.Key);
+                                    WriteToLogForConsole("Renaming local file.   FileName=" + myFilePath_local + "   NewFileName=" + MyNewFileName, 1);
+                                    MyFileSystemCaller.FileMove(myFilePath_local, MyNewFileName);
+
+                                    lock (LogLockObject)
+                                    {
+                                        CurrentStateLocalDictionary.Add(MyNewFileName, CurrentStateLocalDictionary[myFilePath_local]);
+                                        CurrentStateLocalDictionary.Remove(myFilePath_local);
+                                        CurrentStateLocalLastUpdatedDateTime = DateTime.Now;
+                                    }
+                                    UploadSortedDictionary.Add(MyNewFileName, RenameForBackupLocalSortedDictionary[myFilePath_local]);
+                                }
+                                DownloadTransferThreadsArray[DownloadIndex].Message = "Initiating download.";
+                                Hashtable MyHashtable = new Hashtable();
+                                MyHashtable.Add("S3KeyName", myKeyValuePair.Key);
+                                MyHashtable.Add("PropertiesDictionary", PropertiesDictionary);
+                                MyHashtable.Add("ThreadIndex", DownloadIndex);
+                                MyHashtable.Add("DownloadIndex", DownloadCount);
+                                MyHashtable.Add("DownloadCount", DownloadTotalCount);
+                                DownloadBackgroundWorkers[DownloadIndex].RunWorkerAsync(MyHashtable);
+                                DownloadAvailableSortedDictionary.Remove(myKeyValuePair.Key);
+                                break; //download only one file then go to next
+                            }
+                            break;
+                        }
+                    }
+                }
+
+                // no new transfers scheduled and there are Glacier flagged files
+                if (DownloadGlacierPendingSortedDictionary.Count > 0)
+                {
+                    if (UploadSortedDictionary.Count == 0 && DownloadAvailableSortedDictionary.Count == 0)
+                    {
+                        bool UploadsInProgress = false;
+                        for (int UploadIndex = 0; UploadIndex < UploadThreads; UploadIndex++)
+                        {
+                            if (UploadTransferThreadsArray[UploadIndex].TransferThreadInProgress | UploadBackgroundWorkers[UploadIndex].IsBusy)
+                            {
+                                UploadsInProgress = true;
+                            }
+                        }
+                        for (int DownloadIndex = 0; DownloadIndex < DownloadThreads; DownloadIndex++)
+                        {
+                            if (DownloadTransferThreadsArray[DownloadIndex].TransferThreadInProgress | DownloadBackgroundWorkers[DownloadIndex].IsBusy)
+                            {
+                                UploadsInProgress = true;
+                            }
+                        }
+
+                        if (!UploadsInProgress)
+                        {
+                            TimeSpan timeSpan = DateTime.Now - GlacierJobStartTime;
+                            String TimeInfo = "";
+                            if (timeSpan.Hours == 1)
+                                TimeInfo = TimeInfo + timeSpan.Hours + " hour, ";
+                            else if (timeSpan.Hours > 1)
+                                TimeInfo = TimeInfo + timeSpan.Hours + " hours, ";
+
+                            if (timeSpan.Minutes == 1)
+                                TimeInfo = TimeInfo + timeSpan.Minutes + " minute";
+                            else
+                                TimeInfo = TimeInfo + timeSpan.Minutes + " minutes";
+
+                            WriteToLog("Waiting for Glacier restore jobs to complete.  Jobs in queue = " + DownloadGlacierPendingSortedDictionary.Count + "  Time waiting = " + TimeInfo, 1);
+                            Thread.Sleep(GlacierRecheckWaitSeconds * 1000);
+                        }
+                    }
+                }
+
+                while (ConsoleOutputQueue.Count > 0)
+                {
+                    WriteConsoleLineClear((String)ConsoleOutputQueue.Dequeue());
+                }
+                if (DateTime.Now >= ProgressUpdateShown.AddMilliseconds(500))
+                    WriteProgressLines();
+
+                Thread.Sleep(200);
+            }
+
+            while (true)
+            {
+                bool UploadsInProgress = false;
+                for (int UploadIndex = 0; UploadIndex < UploadThreads; UploadIndex++)
+                {
+                    if (UploadTransferThreadsArray[UploadIndex].TransferThreadInProgress | UploadBackgroundWorkers[UploadIndex].IsBusy)
+                    {
+                        UploadsInProgress = true;
+                    }
+                }
+                for (int DownloadIndex = 0; DownloadIndex < DownloadThreads; DownloadIndex++)
+                {
+                    if (DownloadTransferThreadsArray[DownloadIndex].TransferThreadInProgress | DownloadBackgroundWorkers[DownloadIndex].IsBusy)
+                    {
+                        UploadsInProgress = true;
+                    }
+                }
+
+                if (!UploadsInProgress || ExitCode == -1)
+                    break;
+                while (ConsoleOutputQueue.Count > 0)
+                {
+                    WriteConsoleLineClear((String)ConsoleOutputQueue.Dequeue());
+                }
+                if (DateTime.Now >= ProgressUpdateShown.AddMilliseconds(500))
+                    WriteProgressLines();
+                Thread.Sleep(200);
+            }
+        }
+    }
+}
