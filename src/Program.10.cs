@@ -706,5 +706,335 @@ namespace S3Sync
                 Thread.Sleep(200);
             }
         }
+
+        private static bool RenameS3File(string KeyName, string NewKeyName, ref string Message)
+        {
+            REST MyREST = new REST();
+            string RequestURL;
+            string RequestMethod;
+            bool RetBool;
+            int ErrorNumber = 0;
+            string ErrorDescription = "";
+            string LogData = "";
+            Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
+            int ResponseStatusCode = 0;
+            string ResponseStatusDescription = "";
+            Dictionary<string, string> ResponseHeaders = new Dictionary<string, string>();
+            string ResponseString = "";
+
+            //S3 has no rename, copy the object to the new name then delete the old one
+            string[] KeyNamePieces = KeyName.Split(S3FolderDelimiter[0]);
+            for (int i = 0; i < KeyNamePieces.Length; i++)
+            {
+                KeyNamePieces[i] = Uri.EscapeDataString(KeyNamePieces[i]);
+            }
+            Dictionary<string, string> CopyHeaders = new Dictionary<string, string>();
+            CopyHeaders.Add("x-amz-copy-source", "/" + BucketName + "/" + String.Join(S3FolderDelimiter, KeyNamePieces));
+            CopyHeaders.Add("x-amz-metadata-directive", "COPY");
+
+            RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, NewKeyName, "");
+            RequestMethod = "PUT";
+            RetBool = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, CopyHeaders, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref RequestHeaders, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeaders, ref ResponseString);
+            WriteToLogForConsole(LogData, 3);
+
+            if (RetBool == true)
+            {
+                RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, KeyName, "");
+                RequestMethod = "DELETE";
+                RetBool = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref RequestHeaders, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeaders, ref ResponseString);
+                WriteToLogForConsole(LogData, 3);
+            }
+
+            if (RetBool == true)
+            {
+                lock (LogLockObject)
+                {
+                    if (CurrentStateRemoteDictionary.ContainsKey(KeyName))
+                    {
+                        CurrentStateRemoteDictionary[NewKeyName] = CurrentStateRemoteDictionary[KeyName];
+                        CurrentStateRemoteDictionary.Remove(KeyName);
+                        CurrentStateRemoteLastUpdatedDateTime = DateTime.Now;
+                    }
+                }
+            }
+            else
+            {
+                Message = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, ResponseStatusCode, ResponseStatusDescription, ResponseHeaders, ResponseString, ErrorNumber, ErrorDescription);
+            }
+
+            return RetBool;
+        }
+
+        private static string GetKeyNameFromSortedDictionaryIgnoreCase(string KeyName, ref SortedDictionary<string, object> Dictionary)
+        {
+            foreach (string DictionaryKey in Dictionary.Keys)
+            {
+                if (String.Equals(DictionaryKey, KeyName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return DictionaryKey;
+                }
+            }
+            return KeyName;
+        }
+
+        //Move the CurrentStateLocalDictionary entries of a local item, and of everything under a folder, to the new name
+        private static void MoveCurrentStateLocalItems(string LocalPath, string NewLocalPath)
+        {
+            lock (LogLockObject)
+            {
+                List<string> MovedKeys = new List<string>();
+                foreach (string LocalKey in CurrentStateLocalDictionary.Keys)
+                {
+                    if (LocalKey == LocalPath || (LocalPath.EndsWith(LocalFolderDelimiter) && LocalKey.StartsWith(LocalPath)))
+                    {
+                        MovedKeys.Add(LocalKey);
+                    }
+                }
+                foreach (string LocalKey in MovedKeys)
+                {
+                    object LocalValue = CurrentStateLocalDictionary[LocalKey];
+                    CurrentStateLocalDictionary.Remove(LocalKey);
+                    CurrentStateLocalDictionary[NewLocalPath + LocalKey.Substring(LocalPath.Length)] = LocalValue;
+                }
+                CurrentStateLocalLastUpdatedDateTime = DateTime.Now;
+            }
+        }
+
+        private static void RenameCapsLocalFolder(ref SortedDictionary<string, string> RenameFoldersCaps, ref SortedDictionary<string, object> LocalItemsToDelete)
+        {
+            foreach (KeyValuePair<string, string> RenameFolder in RenameFoldersCaps)
+            {
+                string FolderName = ConvertKeyNameToLocalPath(RenameFolder.Key);
+                string NewFolderName = ConvertKeyNameToLocalPath(RenameFolder.Value);
+                WriteToLog("Renaming local folder.   FolderName=" + FolderName + "   NewName=" + NewFolderName, 1);
+                try
+                {
+                    //Go through a temporary name so the rename also works where the file system ignores case
+                    string TempFolderName = FolderName.TrimEnd(LocalFolderDelimiter[0]) + " (S3 Sync rename)";
+                    MyFileSystemCaller.DirectoryMove(FolderName.TrimEnd(LocalFolderDelimiter[0]), TempFolderName);
+                    MyFileSystemCaller.DirectoryMove(TempFolderName, NewFolderName.TrimEnd(LocalFolderDelimiter[0]));
+                }
+                catch (Exception ex)
+                {
+                    WriteToLog("***Warning, renaming local folder failed.   FolderName=" + FolderName + "   Error=" + ex.Message, 1);
+                    if (ExitCode == 0)
+                    {
+                        ExitCode = -2;
+                    }
+                    continue;
+                }
+
+                List<string> DeleteKeys = new List<string>(LocalItemsToDelete.Keys);
+                foreach (string DeleteKey in DeleteKeys)
+                {
+                    if (DeleteKey.StartsWith(FolderName))
+                    {
+                        object DeleteValue = LocalItemsToDelete[DeleteKey];
+                        LocalItemsToDelete.Remove(DeleteKey);
+                        LocalItemsToDelete[NewFolderName + DeleteKey.Substring(FolderName.Length)] = DeleteValue;
+                    }
+                }
+                MoveCurrentStateLocalItems(FolderName, NewFolderName);
+            }
+        }
+
+        private static void DeleteLocalItemsFunction(ref SortedDictionary<string, object> LocalItemsToDelete)
+        {
+            //Files first, then folders with the deepest first
+            List<string> ItemsInOrder = new List<string>();
+            foreach (string LocalKey in LocalItemsToDelete.Keys)
+            {
+                if (!LocalKey.EndsWith(LocalFolderDelimiter))
+                {
+                    ItemsInOrder.Add(LocalKey);
+                }
+            }
+            List<string> Folders = new List<string>();
+            foreach (string LocalKey in LocalItemsToDelete.Keys)
+            {
+                if (LocalKey.EndsWith(LocalFolderDelimiter))
+                {
+                    Folders.Insert(0, LocalKey);
+                }
+            }
+            ItemsInOrder.AddRange(Folders);
+
+            foreach (string LocalKey in ItemsInOrder)
+            {
+                bool IsFolder = LocalKey.EndsWith(LocalFolderDelimiter);
+                string ItemType = IsFolder ? "folder" : "file";
+                string ItemName = (IsFolder ? "   FolderName=" : "   FileName=") + LocalKey;
+                try
+                {
+                    if (IsFolder ? !MyFileSystemCaller.DirectoryExists(LocalKey) : !MyFileSystemCaller.FileExists(LocalKey))
+                    {
+                        WriteToLog("Local " + ItemType + " is already deleted." + ItemName, 1);
+                    }
+                    else if (IsFolder && (MyFileSystemCaller.GetFiles(LocalKey).Length > 0 || MyFileSystemCaller.GetDirectories(LocalKey).Length > 0))
+                    {
+                        WriteToLog("***Warning, the local folder was not deleted because it holds items that are excluded from the sync." + ItemName, 1);
+                        if (ExitCode == 0)
+                        {
+                            ExitCode = -2;
+                        }
+                        continue;
+                    }
+                    else if (DeleteLocalItemsToRecycleBin)
+                    {
+                        WriteToLog("Moving local " + ItemType + " to the recycle bin." + ItemName, 1);
+                        if (IsFolder)
+                        {
+                            MyFileSystemCaller.DirectoryDeleteToRecycle(LocalKey.TrimEnd(LocalFolderDelimiter[0]));
+                        }
+                        else
+                        {
+                            MyFileSystemCaller.FileDeleteToRecycle(LocalKey);
+                        }
+                    }
+                    else
+                    {
+                        WriteToLog("Deleting local " + ItemType + "." + ItemName, 1);
+                        if (IsFolder)
+                        {
+                            MyFileSystemCaller.DirectoryDelete(LocalKey);
+                        }
+                        else
+                        {
+                            MyFileSystemCaller.FileDelete(LocalKey);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    WriteToLog("***Warning, deleting local " + ItemType + " failed." + ItemName + "   Error=" + ex.Message, 1);
+                    if (ExitCode == 0)
+                    {
+                        ExitCode = -2;
+                    }
+                    continue;
+                }
+
+                lock (LogLockObject)
+                {
+                    CurrentStateLocalDictionary.Remove(LocalKey);
+                    CurrentStateLocalLastUpdatedDateTime = DateTime.Now;
+                }
+            }
+        }
+
+        private static void RenameRemoteItemsFunction(ref SortedDictionary<string, object> RenameRemote)
+        {
+            foreach (KeyValuePair<string, object> RenameItem in RenameRemote)
+            {
+                string NewKeyName = (string)((Dictionary<string, object>)RenameItem.Value)["MovedFinal"];
+                string RenameMessage = "";
+                WriteToLog("Renaming file on S3.   KeyName=" + RenameItem.Key + "   NewKeyName=" + NewKeyName, 1);
+                if (!RenameS3File(RenameItem.Key, NewKeyName, ref RenameMessage))
+                {
+                    WriteToLog("***Error renaming file on S3.   KeyName=" + RenameItem.Key + "   NewKeyName=" + NewKeyName, 1);
+                    WriteToLog(RenameMessage, 1);
+                    WriteToLog("Canceling sync.", 1);
+                    ExitCode = -1;
+                    break;
+                }
+            }
+        }
+
+        private static void RenameLocalItems(ref SortedDictionary<string, object> RenameLocal, ref SortedDictionary<string, object> LocalItemsToDelete)
+        {
+            foreach (KeyValuePair<string, object> RenameItem in RenameLocal)
+            {
+                string LocalKey = RenameItem.Key;
+                bool IsFolder = LocalKey.EndsWith(LocalFolderDelimiter);
+                string NewLocalKey = IsFolder ? (string)RenameItem.Value : ((Dictionary<string, object>)RenameItem.Value)["MovedFinal"].ToString();
+
+                //Skip an item that the delete step already removed
+                if (LocalItemsToDelete.ContainsKey(LocalKey) || (IsFolder ? !MyFileSystemCaller.DirectoryExists(LocalKey) : !MyFileSystemCaller.FileExists(LocalKey)))
+                {
+                    continue;
+                }
+
+                WriteToLog("Renaming local " + (IsFolder ? "folder" : "file") + ".   FileName=" + LocalKey + "   NewName=" + NewLocalKey, 1);
+                try
+                {
+                    string NewParentFolder = MyFileSystemCaller.GetDirectoryName(NewLocalKey.TrimEnd(LocalFolderDelimiter[0]));
+                    if (!MyFileSystemCaller.DirectoryExists(NewParentFolder))
+                    {
+                        MyFileSystemCaller.CreateDirectory(NewParentFolder);
+                    }
+                    if (IsFolder)
+                    {
+                        MyFileSystemCaller.DirectoryMove(LocalKey.TrimEnd(LocalFolderDelimiter[0]), NewLocalKey.TrimEnd(LocalFolderDelimiter[0]));
+                    }
+                    else
+                    {
+                        MyFileSystemCaller.FileMove(LocalKey, NewLocalKey);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    WriteToLog("***Warning, renaming local item failed.   FileName=" + LocalKey + "   NewName=" + NewLocalKey + "   Error=" + ex.Message, 1);
+                    if (ExitCode == 0)
+                    {
+                        ExitCode = -2;
+                    }
+                    continue;
+                }
+                MoveCurrentStateLocalItems(LocalKey, NewLocalKey);
+            }
+        }
+
+        private static void DeleteRemoteItems(ref SortedDictionary<string, object> RemoteItemsToDelete)
+        {
+            REST MyREST = new REST();
+            string RequestURL;
+            string RequestMethod = "DELETE";
+            int ErrorNumber = 0;
+            string ErrorDescription = "";
+            string LogData = "";
+            Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
+            int ResponseStatusCode = 0;
+            string ResponseStatusDescription = "";
+            Dictionary<string, string> ResponseHeaders = new Dictionary<string, string>();
+            string ResponseString = "";
+
+            //Files first, then folder keys with the deepest first
+            List<string> KeysInOrder = new List<string>();
+            List<string> FolderKeys = new List<string>();
+            foreach (string RemoteKey in RemoteItemsToDelete.Keys)
+            {
+                if (RemoteKey.EndsWith(S3FolderDelimiter))
+                {
+                    FolderKeys.Insert(0, RemoteKey);
+                }
+                else
+                {
+                    KeysInOrder.Add(RemoteKey);
+                }
+            }
+            KeysInOrder.AddRange(FolderKeys);
+
+            foreach (string RemoteKey in KeysInOrder)
+            {
+                WriteToLog("Deleting S3 " + (RemoteKey.EndsWith(S3FolderDelimiter) ? "folder" : "file") + ".   KeyName=" + RemoteKey, 1);
+                RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, RemoteKey, "");
+                bool RetBool = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref RequestHeaders, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeaders, ref ResponseString);
+                WriteToLog(LogData, 3);
+                if (RetBool == false)
+                {
+                    WriteToLog("***Error, deleting S3 item failed.   KeyName=" + RemoteKey, 1);
+                    WriteToLog(FormatErrorData(RequestURL, RequestMethod, RequestHeaders, ResponseStatusCode, ResponseStatusDescription, ResponseHeaders, ResponseString, ErrorNumber, ErrorDescription), 1);
+                    WriteToLog("Canceling sync.", 1);
+                    ExitCode = -1;
+                    break;
+                }
+
+                lock (LogLockObject)
+                {
+                    CurrentStateRemoteDictionary.Remove(RemoteKey);
+                    CurrentStateRemoteLastUpdatedDateTime = DateTime.Now;
+                }
+            }
+        }
     }
 }

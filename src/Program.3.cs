@@ -600,5 +600,82 @@ namespace S3Sync
                 }
             }
         }
+
+        static void CheckForExcludeRulesConlicts(ref SortedDictionary<String, Object> IncludedLocalSortedDictionary, ref SortedDictionary<String, Object> IncludedRemoteSortedDictionary)
+        {
+            bool ConflictFound = false;
+
+            //Run the key name of each included local item through the S3 rules
+            SortedDictionary<String, Object> LocalAsRemoteSortedDictionary = new SortedDictionary<String, Object>(StringComparer.Ordinal);
+            SortedDictionary<String, Object> LocalAsRemoteIncludedSortedDictionary = new SortedDictionary<String, Object>(StringComparer.Ordinal);
+            SortedDictionary<String, Object> LocalAsRemoteExcludedSortedDictionary = new SortedDictionary<String, Object>(StringComparer.Ordinal);
+            foreach (KeyValuePair<String, Object> kvp in IncludedLocalSortedDictionary)
+            {
+                LocalAsRemoteSortedDictionary[ConvertLocalPathToKeyName(kvp.Key)] = new Dictionary<String, Object>();
+            }
+            ApplyRemoteExcludeRules(ref LocalAsRemoteSortedDictionary, ref LocalAsRemoteIncludedSortedDictionary, ref LocalAsRemoteExcludedSortedDictionary);
+            foreach (KeyValuePair<String, Object> kvp in LocalAsRemoteExcludedSortedDictionary)
+            {
+                WriteToLog("***Error, a local item is included but the S3 rules exclude it, so it would be uploaded on every run.  Change the include and exclude rules so both sides agree.   LocalItem=" + ConvertKeyNameToLocalPath(kvp.Key) + "   KeyName=" + kvp.Key + "   ExcludedBy=" + ((Dictionary<String, Object>)kvp.Value)["ExcludedBy"], 1);
+                ConflictFound = true;
+            }
+
+            //Run the local path of each included S3 item through the local rules
+            foreach (KeyValuePair<String, Object> kvp in IncludedRemoteSortedDictionary)
+            {
+                string LocalPath = ConvertKeyNameToLocalPath(kvp.Key);
+                string ExcludedBy = GetLocalExcludedBy(LocalPath);
+                if (ExcludedBy != "")
+                {
+                    WriteToLog("***Error, an S3 item is included but the local rules exclude it, so it would be downloaded on every run.  Change the include and exclude rules so both sides agree.   KeyName=" + kvp.Key + "   LocalItem=" + LocalPath + "   ExcludedBy=" + ExcludedBy, 1);
+                    ConflictFound = true;
+                }
+            }
+
+            if (ConflictFound)
+            {
+                WriteToLog("Canceling sync.", 1);
+                ExitCode = -1;
+            }
+        }
+
+        //The local rule that GetFullLocalSortedDictionary would exclude a path by, checking each folder on the way, or "" when it is included
+        static string GetLocalExcludedBy(string LocalPath)
+        {
+            string FolderNameFull = LocalFolderPath;
+            string[] Pieces = LocalPath.Substring(LocalFolderPath.Length).Split(LocalFolderDelimiter[0]);
+            for (int i = 0; i < Pieces.Length - 1; i++)
+            {
+                FolderNameFull = FolderNameFull + Pieces[i] + LocalFolderDelimiter;
+                if (IncludeLocalSubFolders == false)
+                {
+                    return "IncludeLocalSubFolders";
+                }
+                else if (ExcludeLocalFoldersArrayList.Count > 0 && ExcludeLocalFoldersArrayList.Contains(FolderNameFull.ToLower()))
+                {
+                    return "ExcludeLocalFolders";
+                }
+                else if (ExcludeLocalFoldersRegularExpression != "" && Regex.IsMatch(FolderNameFull, ExcludeLocalFoldersRegularExpression, RegexOptions.IgnoreCase) == true)
+                {
+                    return "ExcludeLocalFoldersRegularExpression";
+                }
+                else if (IncludeOnlyLocalFoldersRegularExpression != "" && Regex.IsMatch(FolderNameFull, IncludeOnlyLocalFoldersRegularExpression, RegexOptions.IgnoreCase) == false)
+                {
+                    return "IncludeOnlyLocalFoldersRegularExpression";
+                }
+            }
+            if (!LocalPath.EndsWith(LocalFolderDelimiter))
+            {
+                if (ExcludeLocalFilesRegularExpression != "" && Regex.IsMatch(LocalPath, ExcludeLocalFilesRegularExpression, RegexOptions.IgnoreCase) == true)
+                {
+                    return "ExcludeLocalFilesRegularExpression";
+                }
+                else if (IncludeOnlyLocalFilesRegularExpression != "" && Regex.IsMatch(LocalPath, IncludeOnlyLocalFilesRegularExpression, RegexOptions.IgnoreCase) == false)
+                {
+                    return "IncludeOnlyLocalFilesRegularExpression";
+                }
+            }
+            return "";
+        }
     }
 }

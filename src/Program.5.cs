@@ -882,5 +882,27 @@ namespace S3Sync
                 }
             }
         }
+
+        private static void FixCacheValues(ref SortedDictionary<string, object> CacheRemoteItemsSortedDictionary, ref SortedDictionary<string, object> IncludedRemoteSortedDictionary, ref SortedDictionary<string, object> CacheLocalItemsSortedDictionary, ref SortedDictionary<string, object> IncludedLocalSortedDictionary)
+        {
+            // The cache holds the LastModified of the upload answer for items this program uploaded, S3 lists its own.
+            // Take the listed LastModified when the object is the same, so it is not seen as changed.
+            Dictionary<string, object> remoteCachePropertiesDictionary;
+            Dictionary<string, object> remoteListPropertiesDictionary;
+            foreach (KeyValuePair<string, object> remoteCacheKeyValuePair in CacheRemoteItemsSortedDictionary)
+            {
+                if (IncludedRemoteSortedDictionary.ContainsKey(remoteCacheKeyValuePair.Key))
+                {
+                    remoteCachePropertiesDictionary = (Dictionary<string, object>)remoteCacheKeyValuePair.Value;
+                    remoteListPropertiesDictionary = (Dictionary<string, object>)IncludedRemoteSortedDictionary[remoteCacheKeyValuePair.Key];
+                    if (remoteCachePropertiesDictionary.ContainsKey("ETag") && remoteCachePropertiesDictionary.ContainsKey("Size") &&
+                        Convert.ToString(remoteCachePropertiesDictionary["ETag"]) == Convert.ToString(remoteListPropertiesDictionary["ETag"]) &&
+                        Convert.ToInt64(remoteCachePropertiesDictionary["Size"]) == Convert.ToInt64(remoteListPropertiesDictionary["Size"]))
+                    {
+                        remoteCachePropertiesDictionary["LastModified"] = remoteListPropertiesDictionary["LastModified"];
+                    }
+                }
+            }
+        }
     }
 }

@@ -746,5 +746,95 @@ namespace S3Sync
 
             return BoolRet;
         }
+
+        private static bool DownloadItem(string KeyName, string LocalFile, int ThreadIndex, ref Dictionary<string, object> LocalPropertiesDictionary)
+        {
+            REST MyREST = new REST();
+            CalculateHash MyCalculateHash = new CalculateHash();
+            FileSystemCaller MyFileSystemCaller = new FileSystemCaller(AllowLongPaths);
+
+            string RequestURL;
+            string RequestMethod;
+            bool RetBool;
+
+            int ErrorNumber = 0;
+            string ErrorDescription = "";
+            Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
+            int ResponseStatusCode = 0;
+            string ResponseStatusDescription = "";
+            Dictionary<string, string> ResponseHeaders = new Dictionary<string, string>();
+            string ResponseString = "";
+            string LogData = "";
+
+            if (KeyName.EndsWith(S3FolderDelimiter)) //this is a folder, so create the local folder.
+            {
+                DownloadTransferThreadsArray[ThreadIndex].Message = "Creating local folder.";
+                MyFileSystemCaller.CreateDirectory(LocalFile);
+                return true;
+            }
+
+            string LocalFolder = MyFileSystemCaller.GetDirectoryName(LocalFile);
+            if (!MyFileSystemCaller.DirectoryExists(LocalFolder))
+            {
+                MyFileSystemCaller.CreateDirectory(LocalFolder);
+            }
+
+            Dictionary<string, string> Headers = new Dictionary<string, string>();
+            foreach (KeyValuePair<string, string> KVP in UploadHeadersDictionary)
+            {
+                if (KVP.Key.StartsWith("x-amz-server-side-encryption-customer"))
+                {
+                    Headers.Add(KVP.Key, KVP.Value);
+                }
+            }
+
+            //Download to a temporary file so a failed download does not leave a partial file or destroy the existing one.
+            string TempFile = LocalFile + ".S3SyncDownload";
+            RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, KeyName, "");
+            RequestMethod = "GET";
+            RetBool = DownloadFileFromS3(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, Headers, TempFile, -1, -1, false, S3ErrorRetries, ThreadIndex, ref ErrorNumber, ref ErrorDescription, ref LogData, ref RequestHeaders, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeaders, ref ResponseString);
+            WriteToLogForConsole(LogData, 3);
+
+            if (RetBool == true)
+            {
+                if (MyFileSystemCaller.FileExists(LocalFile))
+                {
+                    MyFileSystemCaller.FileDelete(LocalFile);
+                }
+                MyFileSystemCaller.FileMove(TempFile, LocalFile);
+
+                if (RestoreTimestampsFromMetadata)
+                {
+                    if (ResponseHeaders.ContainsKey("x-amz-meta-local-date-modified"))
+                    {
+                        MyFileSystemCaller.FileInfoSetLastWriteTime(LocalFile, DateTime.FromFileTime(Convert.ToInt64(ResponseHeaders["x-amz-meta-local-date-modified"])));
+                    }
+                    if (ResponseHeaders.ContainsKey("x-amz-meta-local-date-created"))
+                    {
+                        MyFileSystemCaller.FileInfoSetCreationTime(LocalFile, DateTime.FromFileTime(Convert.ToInt64(ResponseHeaders["x-amz-meta-local-date-created"])));
+                    }
+                }
+
+                LocalPropertiesDictionary["Size"] = MyFileSystemCaller.FileInfoLength(LocalFile);
+                LocalPropertiesDictionary["Modified"] = MyFileSystemCaller.FileInfoLastWriteTime(LocalFile).ToFileTimeUtc();
+                if (CompareFilesBy == "etag")
+                {
+                    LocalPropertiesDictionary["ETag"] = MyCalculateHash.CalculateETagFromFile(LocalFile);
+                }
+            }
+            else
+            {
+                if (MyFileSystemCaller.FileExists(TempFile))
+                {
+                    MyFileSystemCaller.FileDelete(TempFile);
+                }
+                WriteToLogForConsole("***Error, downloading item failed.   KeyName=" + KeyName, 1);
+                WriteToLogForConsole(FormatErrorData(RequestURL, RequestMethod, RequestHeaders, ResponseStatusCode, ResponseStatusDescription, ResponseHeaders, ResponseString, ErrorNumber, ErrorDescription), 1);
+                WriteToLogForConsole("Canceling sync.", 1);
+                ExitCode = -1;
+            }
+
+            return RetBool;
+        }
     }
 }

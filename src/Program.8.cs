@@ -722,9 +722,9 @@ namespace S3Sync
             return Result;
         }
 
-        static void WriteToLog(string LogLine, int LogLineLevel = 1)
+        static void WriteToLog(string LogLine, int MinVerbosity = 1)
         {
-            if (LogLineLevel <= OutputLevel)
+            if (MinVerbosity <= OutputLevel)
             {
                 lock (LogLockObject)
                 {
@@ -822,6 +822,28 @@ namespace S3Sync
             ExitCode = -1;
             Environment.ExitCode = ExitCode;
             SendEmailLog();
+        }
+
+        static string FormatByteSize(long Bytes)
+        {
+            if (Bytes < 1024)
+            {
+                return Bytes + " bytes";
+            }
+            else if (Bytes < 1048576)
+            {
+                return (Bytes / 1024.0).ToString("0.00") + " KB";
+            }
+            else if (Bytes < 1073741824)
+            {
+                return (Bytes / 1048576.0).ToString("0.00") + " MB";
+            }
+            return (Bytes / 1073741824.0).ToString("0.00") + " GB";
+        }
+
+        static string FormatDateISO8601(DateTime DateTimeValue)
+        {
+            return DateTimeValue.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture);
         }
     }
 }
