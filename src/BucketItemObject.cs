@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using SprightlySoft.AWS.S3;
+using SprightlySoftAWS.S3;
 
 
 

@@ -15,9 +15,9 @@ using ServiceStack.Text;
 
 namespace S3Sync
 {
-    internal class Program
+    internal partial class Program
     {
-        private static void Main(string[] args)
+        internal static void InitializeParameters(string[] args)
         {
             //This is an unhandled exception front end
             //This way all of our functions do not have to each have their own error handler
@@ -40,7 +40,6 @@ namespace S3Sync
 
             //By assigning the configuration and commandline values to variables, we will be able to confirm that the value is correct since we will be writing it to the log
             //Log file parameters
-            Boolean LogOnlyMode;
             if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "LogOnlyMode"), out LogOnlyMode))
             {
                 LogOnlyMode = false;
@@ -110,9 +109,9 @@ namespace S3Sync
             RequestEndpoint = GetValueFromConfigOrArgument(args, "RequestEndpoint");
             BucketName = GetValueFromConfigOrArgument(args, "BucketName");
             S3FolderKeyName = GetValueFromConfigOrArgument(args, "S3FolderKeyName");
-            var UploadHeaders = GetValueFromConfigOrArgument(args, "UploadHeaders");
-            var RequestHeaders = GetValueFromConfigOrArgument(args, "RequestHeaders");
-            var OverrideContentTypes = GetValueFromConfigOrArgument(args, "OverrideContentTypes");
+            UploadHeaders = GetValueFromConfigOrArgument(args, "UploadHeaders");
+            RequestHeaders = GetValueFromConfigOrArgument(args, "RequestHeaders");
+            OverrideContentTypes = GetValueFromConfigOrArgument(args, "OverrideContentTypes");
             if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "UseMultipartUpload"), out UseMultipartUpload))
             {
                 UseMultipartUpload = true;
@@ -157,7 +156,7 @@ namespace S3Sync
             // SyncDirection parameters
             SyncDirection = GetValueFromConfigOrArgument(args, "SyncDirection");
             SyncDirection = SyncDirection.ToLower();
-            var LicenseKey = GetValueFromConfigOrArgument(args, "LicenseKey");
+            LicenseKey = GetValueFromConfigOrArgument(args, "LicenseKey");
             // Local file parameters
             LocalFolderPath = GetValueFromConfigOrArgument(args, "LocalFolderPath");
             if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "IncludeLocalSubFolders"), out IncludeLocalSubFolders))
@@ -178,7 +177,6 @@ namespace S3Sync
             {
                 CacheRemoteTimestamps = true;
             }
-            Boolean DeleteS3Items;
             if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "DeleteS3Items"), out DeleteS3Items))
             {
                 if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "DeleteS3ItemsWhereNotInLocalList"), out DeleteS3Items))
@@ -186,7 +184,6 @@ namespace S3Sync
                     DeleteS3Items = true;
                 }
             }
-            Boolean DeleteLocalItems;
             if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "DeleteLocalItems"), out DeleteLocalItems))
             {
                 if (!Boolean.TryParse(GetValueFromConfigOrArgument(args, "DeleteLocalItemsWhereNotInS3List"), out DeleteLocalItems))
@@ -569,6 +566,11 @@ namespace S3Sync
                     WriteToLog("***Warning, your AWSSecretAccessKey contains invalid characters. Confirm it is correct.", 1);
                 }
             }
+        }
+
+        private static void Main(string[] args)
+        {
+            InitializeParameters(args);
 
             //License key validation
             if (ExitCode == 0)
@@ -702,6 +704,11 @@ namespace S3Sync
                 }
             }
 
+            RunSync();
+        }
+
+        internal static void RunSync()
+        {
             // Verify we can save cursor position; else disable
             if (ShowTransferProgress)
             {

@@ -247,7 +247,7 @@ namespace S3Sync
             for (int i=0; i < args.Length; i++)
             {
                 string Arg = args[i].ToLower();
-                if (Arg.StartsWith("-" + ArgumentName) | Arg.StartsWith("/" + ArgumentName) | Arg.StartsWith("–" + ArgumentName))  // – is a slash that PowerShell uses.
+                if (Arg == "-" + ArgumentName | Arg == "/" + ArgumentName | Arg == "–" + ArgumentName)  // – is a slash that PowerShell uses.
                 {
                     try
                     {

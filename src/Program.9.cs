@@ -169,9 +169,9 @@ namespace S3Sync
             {
                 //Parse it all out into a single dictionary.
                 JsonObject CacheJsonItem = JsonObject.Parse(CacheFileData);
-                Dictionary<string, string> CacheSettingsDictionary = CacheJsonItem.ToDictionary();
+                Dictionary<string, string> CacheSettingsDictionary = CacheJsonItem;
                 JsonObject ItemListJsonObject = JsonObject.Parse(CacheSettingsDictionary["ItemList"]);
-                Dictionary<string, string> ItemListDictionary = ItemListJsonObject.ToDictionary();
+                Dictionary<string, string> ItemListDictionary = ItemListJsonObject;
                 CacheRemoteItemsSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
                 string KeyName;
                 Dictionary <string, object> PropertiesDictionary;
@@ -221,9 +221,9 @@ namespace S3Sync
             {
                 //Parse it all out into a single dictionary.
                 JsonObject CacheJsonItem = JsonObject.Parse(CacheFileData);
-                Dictionary<string, string> CacheSettingsDictionary = CacheJsonItem.ToDictionary();
+                Dictionary<string, string> CacheSettingsDictionary = CacheJsonItem;
                 JsonObject ItemListJsonObject = JsonObject.Parse(CacheSettingsDictionary["ItemList"]);
-                Dictionary<string, string> ItemListDictionary = ItemListJsonObject.ToDictionary();
+                Dictionary<string, string> ItemListDictionary = ItemListJsonObject;
                 CacheLocalItemsSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
                 string KeyName;
                 Dictionary<string, object> PropertiesDictionary;

@@ -10,10 +10,9 @@ using System.Net.Mail;
 using System.Net.Security;
 using System.Net.Cache;
 using System.Web.Script.Serialization;
-using SprightlySoft.AWS.S3;
-using SprightlySoft.AWS.S3.CommonPrefix;
+using SprightlySoftAWS.S3;
 using Alphaleonis.Win32.Filesystem;
-using SprightlySoft.AWS;
+using SprightlySoftAWS;
 using FileAttributes = System.IO.FileAttributes;
 
 
@@ -106,5 +105,27 @@ namespace S3Sync
 
         private static DateTime ProgramExecuteDateTime;
         private static String[] GlobalArgs;
+
+        private static String S3FolderDelimiter = "/";
+        private static String LocalFolderDelimiter = "\\";
+        private static bool AllowLongPaths = true;
+        private static FileSystemCaller MyFileSystemCaller = new FileSystemCaller(AllowLongPaths);
+        private static Int32 ProgressLineCount;
+        private static Int32 ETagsCalculated;
+        private static Int32 TimestampsRetrieved;
+        private static Int32 LogQueueHeadMaxLength = 500;
+        private static Int32 LogQueueTailMaxLength = 500;
+        private static DateTime CurrentStateLocalLastUpdatedDateTime;
+        private static DateTime CurrentStateLocalLastWrittenDateTime;
+        private static DateTime CurrentStateRemoteLastUpdatedDateTime;
+        private static DateTime CurrentStateRemoteLastWrittenDateTime;
+
+        private static Boolean LogOnlyMode;
+        private static String LicenseKey;
+        private static String UploadHeaders;
+        private static String RequestHeaders;
+        private static String OverrideContentTypes;
+        private static Boolean DeleteS3Items;
+        private static Boolean DeleteLocalItems;
     }
 }
