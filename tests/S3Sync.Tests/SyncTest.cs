@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
+using SprightlySoftAWS;
+using SprightlySoftAWS.S3;
 using Xunit;
 
 namespace S3Sync.Tests
@@ -38,6 +42,35 @@ namespace S3Sync.Tests
             Environment.ExitCode = 0;
             return exitCode;
         }
+
+        // Main itself, with the user's arguments; a run ends at the license check.
+        protected int RunMain(params string[] arguments)
+        {
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { arguments });
+            int exitCode = Environment.ExitCode;
+            Environment.ExitCode = 0;
+            return exitCode;
+        }
+
+        // A change made on S3 by someone else: a signed request straight to the stand-in.
+        protected void S3Request(string method, string bucket, string key, string query, string body, params string[] headers)
+        {
+            REST rest = new REST();
+            string url = rest.BuildS3RequestURL(false, S3.Endpoint, bucket, key, query);
+            Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
+            for (int i = 0; i < headers.Length; i += 2)
+            {
+                requestHeaders.Add(headers[i], headers[i + 1]);
+            }
+            requestHeaders.Add("x-amz-date", DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture));
+            requestHeaders.Add("x-amz-content-sha256", new CalculateHash().CalculateSHA256FromString(body));
+            string signature = "", stringToSign = "";
+            requestHeaders.Add("Authorization", rest.GetAWSSignatureVersion4Value(requestHeaders, url, "s3", "us-east-1", method, requestHeaders["x-amz-content-sha256"], S3StandIn.AccessKey, S3StandIn.SecretKey, ref signature, ref stringToSign));
+            Assert.True(rest.MakeRequest(url, method, requestHeaders, body), rest.ResponseString);
+            LastResponse = rest.ResponseString;
+        }
+
+        protected string LastResponse;
 
         protected string Log
         {
