@@ -764,7 +764,7 @@ namespace S3Sync
                     {
                         if (MyFileSystemCaller.DirectoryExists(ExcludeFolder) == true)
                         {
-                            ExcludeLocalFoldersArrayList.Add(MyFileSystemCaller.DirectoryInfoFullName(ExcludeFolder).ToLower());
+                            ExcludeLocalFoldersArrayList.Add(MyFileSystemCaller.DirectoryInfoFullName(ExcludeFolder).TrimEnd(LocalFolderDelimiter[0]).ToLower() + LocalFolderDelimiter);
                         }
                     }
                 }
