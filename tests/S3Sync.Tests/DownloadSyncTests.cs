@@ -17,7 +17,6 @@ namespace S3Sync.Tests
             S3Request("PUT", "download", "docs/", "", "");
             S3Request("PUT", "download", "docs/report (final).txt", "", "report", "x-amz-meta-local-date-modified", modified.ToFileTimeUtc().ToString());
             string trash = Path.Combine(Work, "xdg");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", trash);
             string extra = WriteLocal("extra.txt", "not on S3");
 
             Assert.Equal(0, Sync("download", "-SyncDirection", "download"));

@@ -29,6 +29,8 @@ namespace S3Sync.Tests
             LogFile = Path.Combine(Work, "sync.log");
             Directory.CreateDirectory(Local);
             Directory.CreateDirectory(Cache);
+            // Local items deleted to the recycle bin go to this test's own freedesktop.org Trash
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Work, "xdg"));
         }
 
         // The same -Name value arguments a user types, pointed at the stand-in; returns the exit code, the log is in Log.
