@@ -99,7 +99,8 @@ namespace S3Sync
                 try
                 {
                     WriteToLog("   Calculating ETag for local file.   FileName=" + MyKeyValuePair.Key, 3);
-                    ETag = CalcHash.CalculateETagFromFile(MyKeyValuePair.Key);
+                    if (!MyKeyValuePair.Key.EndsWith(LocalFolderDelimiter))  //Folders have no ETag
+                        ETag = CalcHash.CalculateETagFromFile(MyKeyValuePair.Key);
 
                 }
                 catch (Exception ex)
