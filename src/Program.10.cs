@@ -957,11 +957,7 @@ namespace S3Sync
                 WriteToLog("Renaming local " + (IsFolder ? "folder" : "file") + ".   FileName=" + LocalKey + "   NewName=" + NewLocalKey, 1);
                 try
                 {
-                    string NewParentFolder = MyFileSystemCaller.GetDirectoryName(NewLocalKey.TrimEnd(LocalFolderDelimiter[0]));
-                    if (!MyFileSystemCaller.DirectoryExists(NewParentFolder))
-                    {
-                        MyFileSystemCaller.CreateDirectory(NewParentFolder);
-                    }
+                    CreateLocalFolders(MyFileSystemCaller.GetDirectoryName(NewLocalKey.TrimEnd(LocalFolderDelimiter[0])) + LocalFolderDelimiter);
                     if (IsFolder)
                     {
                         MyFileSystemCaller.DirectoryMove(LocalKey.TrimEnd(LocalFolderDelimiter[0]), NewLocalKey.TrimEnd(LocalFolderDelimiter[0]));

@@ -769,15 +769,11 @@ namespace S3Sync
             if (KeyName.EndsWith(S3FolderDelimiter)) //this is a folder, so create the local folder.
             {
                 DownloadTransferThreadsArray[ThreadIndex].Message = "Creating local folder.";
-                MyFileSystemCaller.CreateDirectory(LocalFile);
+                CreateLocalFolders(LocalFile);
                 return true;
             }
 
-            string LocalFolder = MyFileSystemCaller.GetDirectoryName(LocalFile);
-            if (!MyFileSystemCaller.DirectoryExists(LocalFolder))
-            {
-                MyFileSystemCaller.CreateDirectory(LocalFolder);
-            }
+            CreateLocalFolders(MyFileSystemCaller.GetDirectoryName(LocalFile) + LocalFolderDelimiter);
 
             Dictionary<string, string> Headers = new Dictionary<string, string>();
             foreach (KeyValuePair<string, string> KVP in UploadHeadersDictionary)
@@ -835,6 +831,28 @@ namespace S3Sync
             }
 
             return RetBool;
+        }
+
+        //Create a local folder and its missing parents, and add each new one to the CurrentState as the local listing would list it
+        private static void CreateLocalFolders(string FolderName)
+        {
+            List<string> NewFolders = new List<string>();
+            for (string Folder = FolderName; Folder.Length > LocalFolderPath.Length && !MyFileSystemCaller.DirectoryExists(Folder); Folder = MyFileSystemCaller.GetDirectoryName(Folder.TrimEnd(LocalFolderDelimiter[0])) + LocalFolderDelimiter)
+            {
+                NewFolders.Add(Folder);
+            }
+            if (NewFolders.Count > 0)
+            {
+                MyFileSystemCaller.CreateDirectory(FolderName);
+                lock (LogLockObject)
+                {
+                    foreach (string Folder in NewFolders)
+                    {
+                        CurrentStateLocalDictionary[Folder] = new Dictionary<string, object>();
+                    }
+                    CurrentStateLocalLastUpdatedDateTime = DateTime.Now;
+                }
+            }
         }
     }
 }
