@@ -5,7 +5,6 @@
 // info/NAME.trashinfo holding its original Path and DeletionDate.
 using System;
 using System.IO;
-using System.Text;
 
 namespace Microsoft.VisualBasic
 {
@@ -69,31 +68,14 @@ namespace Microsoft.VisualBasic.FileIO
             Directory.CreateDirectory(filesFolder);
             Directory.CreateDirectory(infoFolder);
 
-            // Reserve a free name by creating its .trashinfo file first, as the specification asks.
+            // A name not yet used in files/ or info/, with ".2", ".3" ... appended when needed.
             string baseName = Path.GetFileName(path);
             string name = baseName;
-            FileStream info = null;
-            for (int counter = 2; info == null; counter++)
+            for (int counter = 2; File.Exists(Path.Combine(filesFolder, name)) || Directory.Exists(Path.Combine(filesFolder, name)) || File.Exists(Path.Combine(infoFolder, name + ".trashinfo")); counter++)
             {
-                try
-                {
-                    if (!File.Exists(Path.Combine(filesFolder, name)) && !Directory.Exists(Path.Combine(filesFolder, name)))
-                    {
-                        info = new FileStream(Path.Combine(infoFolder, name + ".trashinfo"), FileMode.CreateNew);
-                    }
-                }
-                catch (IOException)
-                {
-                }
-                if (info == null)
-                {
-                    name = baseName + "." + counter;
-                }
+                name = baseName + "." + counter;
             }
-            string text = "[Trash Info]\nPath=" + Uri.EscapeUriString(path) + "\nDeletionDate=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\n";
-            byte[] data = Encoding.UTF8.GetBytes(text);
-            info.Write(data, 0, data.Length);
-            info.Close();
+            File.WriteAllText(Path.Combine(infoFolder, name + ".trashinfo"), "[Trash Info]\nPath=" + Uri.EscapeUriString(path) + "\nDeletionDate=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "\n");
 
             try
             {
