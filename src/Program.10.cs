@@ -695,12 +695,12 @@ namespace S3Sync
                     }
                 }
 
-                if (!UploadsInProgress || ExitCode == -1)
-                    break;
                 while (ConsoleOutputQueue.Count > 0)
                 {
                     WriteConsoleLineClear((String)ConsoleOutputQueue.Dequeue());
                 }
+                if (!UploadsInProgress || ExitCode == -1)
+                    break;
                 if (DateTime.Now >= ProgressUpdateShown.AddMilliseconds(500))
                     WriteProgressLines();
                 Thread.Sleep(200);
