@@ -716,6 +716,9 @@ namespace S3Sync
                 {
                     // Try to save it
                     Console.SetCursorPosition(Console.CursorLeft, Console.CursorTop);
+                    // Mono does not throw when the output is redirected; nor can a console with no width be drawn on
+                    if (Console.IsOutputRedirected || Console.WindowWidth < 1)
+                        throw new System.IO.IOException("The console cannot be drawn on.");
                 }
                 catch (Exception ex)
                 {
