@@ -133,7 +133,7 @@ namespace S3Sync
 								if (LocalUpdatesDictionary.ContainsKey(RemoteKeyName))
 								{
 									// This is a folder being renamed and the delete of the old folder name will be removed.
-									if (LocalUpdate.Key.EndsWith(S3FolderDelimiter))
+									if (LocalUpdate.Key.EndsWith(LocalFolderDelimiter))
 									{
 										LocalUpdatesDictionary.Remove(LocalUpdate.Key);
 										LocalUpdatesDictionary.Remove(RemoteKeyName);
@@ -141,11 +141,11 @@ namespace S3Sync
 									else
 									{
 										// Need to check that the file hasn't been added and deleted.
-										Dictionary<string, object> x = (Dictionary<string, object>)RemoteUpdatesDictionary[RemoteKeyName];
-										Dictionary<string, object> y = (Dictionary<string, object>)RemoteUpdatesDictionary[LocalUpdate.Key];
+										Dictionary<string, object> x = (Dictionary<string, object>)LocalUpdatesDictionary[RemoteKeyName];
+										Dictionary<string, object> y = (Dictionary<string, object>)LocalUpdatesDictionary[LocalUpdate.Key];
 
 										bool hasSame = false;
-										if (x["ETag"].ToString() == y["ETag"].ToString())
+										if (x.ContainsKey("ETag") && y.ContainsKey("ETag") && x["ETag"].ToString() == y["ETag"].ToString())
 										{
 											hasSame = true;
 										}
