@@ -311,7 +311,7 @@ namespace S3Sync
         {
             if (path.Length >= MaxPath & UseWin32)
             {
-                Alphaleonis.Win32.Filesystem.File.Delete(path);
+                Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(Alphaleonis.Win32.Filesystem.Path.GetShort83Path(path), Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
             }
             else
             {
@@ -324,7 +324,7 @@ namespace S3Sync
         {
             if (path.Length >= MaxPath & UseWin32)
             {
-                Alphaleonis.Win32.Filesystem.Directory.Delete(path);
+                Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(Alphaleonis.Win32.Filesystem.Path.GetShort83Path(path), Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
             }
             else
             {
