@@ -395,7 +395,7 @@ namespace S3Sync
                         long s3DateModified = GetLocalDateModified(KeyName);
                         if (s3DateModified > 0)
                         {
-                            RemotePropertiesDictionary.Add("LocalDateModified", s3DateModified);
+                            RemotePropertiesDictionary["LocalDateModified"] = s3DateModified;
                         }
                     }
                     if (RemotePropertiesDictionary.ContainsKey("LocalDateModified"))
