@@ -247,6 +247,11 @@ namespace S3Sync
                     //Deal with situations where the cache file has both the old quoted keyname, and new keyname side by side. Seems to occur 1% of the time. An enigma
                     KeyName = KeyName.Replace(": \\", ":\\");
                     KeyName = KeyName.Replace("\\\\", "\\");
+                    //Keep the leading double backslash of a network share path
+                    if (LocalFolderPath.StartsWith("\\\\") && !KeyName.StartsWith("\\\\"))
+                    {
+                        KeyName = "\\" + KeyName;
+                    }
                     //Get rid of any spurious carriage return, line feeds, etc.
                     KeyName = KeyName.Replace("\r\n", "");
                     KeyName = KeyName.Replace("\t", "");
