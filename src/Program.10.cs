@@ -946,7 +946,7 @@ namespace S3Sync
             {
                 string LocalKey = RenameItem.Key;
                 bool IsFolder = LocalKey.EndsWith(LocalFolderDelimiter);
-                string NewLocalKey = IsFolder ? (string)RenameItem.Value : ((Dictionary<string, object>)RenameItem.Value)["MovedFinal"].ToString();
+                string NewLocalKey = ((Dictionary<string, object>)RenameItem.Value)["MovedFinal"].ToString();
 
                 //Skip an item that the delete step already removed
                 if (LocalItemsToDelete.ContainsKey(LocalKey) || (IsFolder ? !MyFileSystemCaller.DirectoryExists(LocalKey) : !MyFileSystemCaller.FileExists(LocalKey)))

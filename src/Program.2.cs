@@ -2030,7 +2030,7 @@ namespace S3Sync
 
                     if (locKey.EndsWith(LocalFolderDelimiter))
                     {
-                        newKey = (string)pair.Value;
+                        newKey = ((Dictionary<string, Object>)pair.Value)["MovedFinal"].ToString();
 
                         msg = "   Local folder will be renamed.   FileName=" + locKey + "   NewName=" + newKey;
                         msg = msg + "   DiffReason=moved";

@@ -555,7 +555,7 @@ namespace S3Sync
 				}
 				if (kv.Key.EndsWith(LocalFolderDelimiter))
 				{
-					RemoteKeyName = ConvertLocalPathToKeyName((string)kv.Value);
+					RemoteKeyName = ConvertLocalPathToKeyName((string)((Dictionary<string, object>)kv.Value)["MovedFinal"]);
 
 					if (DownloadSortedDictionary.ContainsKey(RemoteKeyName))
 					{
