@@ -144,7 +144,7 @@ namespace S3Sync
                 UploadTransferThreadsArray[ThreadIndex].IsMultipartUpload = true;
                 UploadTransferThreadsArray[ThreadIndex].MultipartCount = (int)Math.Ceiling(Convert.ToDouble(FileLength) / Convert.ToDouble(MultipartPartSizeBytes));
 
-                if (FileLength / MultipartPartSizeBytes > 10000)
+                if (UploadTransferThreadsArray[ThreadIndex].MultipartCount > 10000)
                 {
                     ResponseErrorMessage = "The number of parts will exceed 10,000.  Increase the MultipartPartSizeBytes to decrease the number of parts.  File size=" + FileLength + "  MultipartPartSizeBytes=" + MultipartPartSizeBytes;
                     BoolRet = false;
@@ -548,7 +548,7 @@ namespace S3Sync
                                 {
                                     for (int Counter = 0; Counter < MultipartThreads; Counter++)
                                     {
-                                        if (UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter].MultipartThreadInProgress == false && MyBackgroundWorkerArray[Counter].IsBusy == false && MyQueue.Count > 0)
+                                        if (UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter].MultipartThreadInProgress == false && UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter].LogData == "" && MyBackgroundWorkerArray[Counter].IsBusy == false && MyQueue.Count > 0)
                                         {
                                             object MyObject = MyQueue.Dequeue();
                                             Hashtable MyHashtable = (Hashtable)MyObject;
