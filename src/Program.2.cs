@@ -1059,6 +1059,7 @@ namespace S3Sync
                 //Get S3 and local items in parallel using BackgroundWorker
                 BackgroundWorker bw1 = new BackgroundWorker();
                 BackgroundWorker bw2 = new BackgroundWorker();
+                int WorkersCompleted = 0;
 
                 bw1.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                 {
@@ -1069,6 +1070,7 @@ namespace S3Sync
                         WriteToLogForConsole("Canceling sync.", 1);
                         ExitCode = -1;
                     }
+                    Interlocked.Increment(ref WorkersCompleted);
                 };
                 bw1.DoWork += (object sender, DoWorkEventArgs e) =>
                 {
@@ -1083,6 +1085,7 @@ namespace S3Sync
                         WriteToLogForConsole("Canceling sync.", 1);
                         ExitCode = -1;
                     }
+                    Interlocked.Increment(ref WorkersCompleted);
                 };
                 bw2.DoWork += (object sender, DoWorkEventArgs e) =>
                 {
@@ -1090,7 +1093,7 @@ namespace S3Sync
                 };
                 bw1.RunWorkerAsync();
                 bw2.RunWorkerAsync();
-                while (bw1.IsBusy || bw2.IsBusy)
+                while (WorkersCompleted < 2)
                 {
                     // Update progress
                     if (ShowTransferProgress)
@@ -1432,6 +1435,7 @@ namespace S3Sync
 
                     //Get the ETag for local files using a thread
                     BackgroundWorker bw4 = new BackgroundWorker();
+                    int WorkersCompleted = 0;
                     bw4.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                     {
                         if (e.Error != null)
@@ -1441,6 +1445,7 @@ namespace S3Sync
                             WriteToLogForConsole("Canceling sync.", 1);
                             ExitCode = -1;
                         }
+                        Interlocked.Increment(ref WorkersCompleted);
                     };
                     bw4.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
@@ -1449,7 +1454,7 @@ namespace S3Sync
                     };
                     bw4.RunWorkerAsync();
 
-                    while (bw4.IsBusy)
+                    while (WorkersCompleted < 1)
                     {
                         // Update progress
                         if (ShowTransferProgress && OutputLevel == 1)
@@ -1496,6 +1501,7 @@ namespace S3Sync
                             WriteToLog("Getting LocalDateModified timestamp for S3 files during first time sync. Items to process: " + ItemsToProcess.ToString("N0"), 1);
                         }
                         BackgroundWorker bw5 = new BackgroundWorker();
+                        int WorkersCompleted = 0;
                         bw5.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                        {
                            if (e.Error != null)
@@ -1505,13 +1511,14 @@ namespace S3Sync
                                WriteToLogForConsole("Canceling sync.", 1);
                                ExitCode = -1;
                            }
+                           Interlocked.Increment(ref WorkersCompleted);
                        };
                         bw5.DoWork += (object sender, DoWorkEventArgs e) =>
                        {
                            PopulateRemoteTimestampProperty(ref IncludedRemoteSortedDictionary);
                        };
                         bw5.RunWorkerAsync();
-                        while (bw5.IsBusy)
+                        while (WorkersCompleted < 1)
                         {
                             // Update progress
                             if (ShowTransferProgress && OutputLevel == 1)
@@ -2298,6 +2305,7 @@ namespace S3Sync
                     //Get S3 and local items in parallel using BackgroundWorker
                     BackgroundWorker bw1 = new BackgroundWorker();
                     BackgroundWorker bw2 = new BackgroundWorker();
+                    int WorkersCompleted = 0;
 
                     bw1.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                     {
@@ -2308,6 +2316,7 @@ namespace S3Sync
                             WriteToLogForConsole("Canceling sync.", 1);
                             ExitCode = -1;
                         }
+                        Interlocked.Increment(ref WorkersCompleted);
                     };
                     bw1.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
@@ -2322,6 +2331,7 @@ namespace S3Sync
                             WriteToLogForConsole("Canceling sync.", 1);
                             ExitCode = -1;
                         }
+                        Interlocked.Increment(ref WorkersCompleted);
                     };
                     bw2.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
@@ -2329,7 +2339,7 @@ namespace S3Sync
                     };
                     bw1.RunWorkerAsync();
                     bw2.RunWorkerAsync();
-                    while (bw1.IsBusy || bw2.IsBusy)
+                    while (WorkersCompleted < 2)
                     {
                         // Update progress
                         if (ShowTransferProgress)
