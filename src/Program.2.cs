@@ -1147,7 +1147,7 @@ namespace S3Sync
                                 //Strip out S3 folder name
                                 if (S3FolderKeyName != "")
                                 {
-                                    CheckKey = CheckKey.Replace(S3FolderKeyName, "");
+                                    CheckKey = CheckKey.Substring(S3FolderKeyName.Length);
                                 }
 
                                 string[] pieces = CheckKey.Split(S3FolderDelimiter[0]);
@@ -1956,7 +1956,7 @@ namespace S3Sync
                     msg = "   Local folder will be renamed.   FolderName=" + dic.Key + "   NewName=" + dic.Value;
                     msg = msg + "   DiffReason=renamed";
                     WriteToLog(msg, 2);
-                    FilesRemoteRenamed++;
+                    FilesLocalRenamed++;
                 }
 
                 //2.  S3 files that will be renamed and downloaded under the new name
