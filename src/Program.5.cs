@@ -373,7 +373,7 @@ namespace S3Sync
                     }
                     else if (ConflictHandling == "overwrite")
                     {
-                        localAction = "overwrite";
+                        localAction = "delete";
                         remoteAction = "download";
                     }
                     else
@@ -759,7 +759,7 @@ namespace S3Sync
                     }
                     else
                     {
-                        TimestampsRetrieved = TimestampsRetrieved + 1;
+                        Interlocked.Increment(ref TimestampsRetrieved);
 
                         WriteToLog("   Getting timestamp for S3 file.   KeyName=" + MyKeyValuePair.Key, MinVerbosity: 2);
 
