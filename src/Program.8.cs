@@ -573,20 +573,23 @@ namespace S3Sync
                 WriteToLog("Sending the log email.");
 
                 string Body = "";
-                while (LogQueueHead.Count > 0)
+                lock (LogLockObject)
                 {
-                    Body = Body + LogQueueHead.Dequeue() + Environment.NewLine;
-                }
-
-                // Append the tail of the log file if it exists.
-                if (LogQueueTail.Count > 0)
-                {
-                    Body = Body + Environment.NewLine;
-                    Body = Body + ".... Log file truncated ...." + Environment.NewLine;
-                    Body = Body + Environment.NewLine;
-                    while (LogQueueTail.Count > 0)
+                    while (LogQueueHead.Count > 0)
                     {
-                        Body = Body + LogQueueTail.Dequeue() + Environment.NewLine;
+                        Body = Body + LogQueueHead.Dequeue() + Environment.NewLine;
+                    }
+
+                    // Append the tail of the log file if it exists.
+                    if (LogQueueTail.Count > 0)
+                    {
+                        Body = Body + Environment.NewLine;
+                        Body = Body + ".... Log file truncated ...." + Environment.NewLine;
+                        Body = Body + Environment.NewLine;
+                        while (LogQueueTail.Count > 0)
+                        {
+                            Body = Body + LogQueueTail.Dequeue() + Environment.NewLine;
+                        }
                     }
                 }
 
