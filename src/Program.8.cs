@@ -601,7 +601,7 @@ namespace S3Sync
         {
             try
             {
-                SmtpClient Smtp = new SmtpClient();
+                using SmtpClient Smtp = new SmtpClient();
                 Smtp.Host = EmailSmtpHost;
                 Smtp.Port = EmailSmtpPort;
                 Smtp.EnableSsl = EmailSmtpEnableSsl;
@@ -614,7 +614,7 @@ namespace S3Sync
                     Smtp.Credentials = SMTPUserInfo;
                 }
 
-                MailMessage MyMessage = new MailMessage();
+                using MailMessage MyMessage = new MailMessage();
                 MailAddress FromAddress = new MailAddress(EmailFromAddress);
                 MyMessage.From = FromAddress;
 
