@@ -63,11 +63,11 @@ namespace S3Sync
                     bool Successful = false;
                     String OutputMessage = "";
                     String ErrorMessage = "";
-                    int ExitCodeErrorCode = 0;
+                    int ErrorNumber = 0;
                     bool IsErrorWarning = false;
                     try
                     {
-                        Successful = UploadItem(MyKeyName, LocalFileName, WorkerThreadIndex, ItemPropertiesDictionary, ref RemotePropertiesDictionary, ref OutputMessage, ref ErrorMessage, ref ExitCodeErrorCode);
+                        Successful = UploadItem(MyKeyName, LocalFileName, WorkerThreadIndex, ItemPropertiesDictionary, ref RemotePropertiesDictionary, ref OutputMessage, ref ErrorMessage, ref ErrorNumber);
                     }
                     catch (Exception excp)
                     {
@@ -101,7 +101,7 @@ namespace S3Sync
                         }
                         else
                         {
-                            if ((SyncDirection == "upload" || SyncDirection == "bidirectional") && ExitCodeErrorCode == 1123) //warning
+                            if ((SyncDirection == "upload" || SyncDirection == "bidirectional") && ErrorNumber == 1123) //warning
                             {
                                 WriteToLogForConsole("***Warning, uploading item failed.   " + Convert.ToInt32(MyHashtable["UploadIndex"]).ToString("N0") + " of " + Convert.ToInt32(MyHashtable["UploadCount"]).ToString("N0") + "   KeyName=" + MyKeyName, 1);
                                 WriteToLogForConsole(ErrorMessage, 1);
@@ -226,9 +226,9 @@ namespace S3Sync
                         String RequestURL;
                         String RequestMethod;
                         bool RequestSuccessful;
-                        int RequestLastStatusCode = 0;
-                        String RequestLastStatusDescription = "";
-                        String RequestLastResponseString = "";
+                        int RequestLastErrorNumber = 0;
+                        String RequestLastErrorDescription = "";
+                        String RequestLastLogData = "";
                         Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
                         int RequestLastHttpStatusCode = 0;
                         string RequestLastHttpStatusDescription = "";
@@ -249,8 +249,8 @@ namespace S3Sync
                             foreach (var MyUploadHeadersDictionaryKeyValuePair in UploadHeadersDictionary)
                                 if (MyUploadHeadersDictionaryKeyValuePair.Key.StartsWith("x-amz-server-side-encryption-customer"))
                                     RequestHeaders.Add(MyUploadHeadersDictionaryKeyValuePair.Key, MyUploadHeadersDictionaryKeyValuePair.Value);
-                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
-                        WriteToLog(RequestLastResponseString, 3);
+                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastErrorNumber, ref RequestLastErrorDescription, ref RequestLastLogData, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                        WriteToLog(RequestLastLogData, 3);
                         if (RequestSuccessful)
                         {
                             if (RequestLastHttpResponseHeaders.ContainsKey("x-amz-restore"))
@@ -284,8 +284,8 @@ namespace S3Sync
                                 RestoreHeaders = new Dictionary<string, string>();
                                 RestoreHeaders.Add("Content-MD5", MyCalculateHash.CalculateMD5FromString(BodyString));
 
-                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
-                                WriteToLog(RequestLastResponseString, 3);
+                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastErrorNumber, ref RequestLastErrorDescription, ref RequestLastLogData, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                WriteToLog(RequestLastLogData, 3);
                                 if (RequestSuccessful || (RequestLastHttpStatusCode == 409 && RequestLastHttpResponseString.Contains("RestoreAlreadyInProgress")))
                                 {
                                     lock (LogLockObject)
@@ -297,7 +297,7 @@ namespace S3Sync
                                 else
                                 {
                                     WriteToLog("   ***Error, requesting restore from Glacier failed.", 1);
-                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastErrorNumber, RequestLastErrorDescription);
                                     WriteToLog(RequestFailureData, 1);
                                     WriteToLog("   Canceling sync.", 1);
                                     ExitCode = -1;
@@ -308,7 +308,7 @@ namespace S3Sync
                         else
                         {
                             WriteToLog("   ***Error, getting the Glacier restore status failed.", 1);
-                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastErrorNumber, RequestLastErrorDescription);
                             WriteToLog(RequestFailureData, 1);
                             WriteToLog("   Canceling sync.", 1);
                             ExitCode = -1;
@@ -355,9 +355,9 @@ namespace S3Sync
                                 String RequestURL;
                                 String RequestMethod;
                                 bool RequestSuccessful;
-                                int RequestLastStatusCode = 0;
-                                String RequestLastStatusDescription = "";
-                                String RequestLastResponseString = "";
+                                int RequestLastErrorNumber = 0;
+                                String RequestLastErrorDescription = "";
+                                String RequestLastLogData = "";
                                 Dictionary<string, string> RequestHeaders = new Dictionary<string, string>();
                                 int RequestLastHttpStatusCode = 0;
                                 string RequestLastHttpStatusDescription = "";
@@ -377,8 +377,8 @@ namespace S3Sync
                                     foreach (var MyUploadHeadersDictionaryKeyValuePair in UploadHeadersDictionary)
                                         if (MyUploadHeadersDictionaryKeyValuePair.Key.StartsWith("x-amz-server-side-encryption-customer"))
                                             RequestHeaders.Add(MyUploadHeadersDictionaryKeyValuePair.Key, MyUploadHeadersDictionaryKeyValuePair.Value);
-                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
-                                WriteToLog(RequestLastResponseString, 3);
+                                RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestHeaders, "", S3ErrorRetries, ref RequestLastErrorNumber, ref RequestLastErrorDescription, ref RequestLastLogData, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                WriteToLog(RequestLastLogData, 3);
                                 if (RequestSuccessful)
                                 {
                                     if (RequestLastHttpResponseHeaders.ContainsKey("x-amz-restore"))
@@ -408,8 +408,8 @@ namespace S3Sync
                                         RestoreHeaders = new Dictionary<string, string>();
                                         RestoreHeaders.Add("Content-MD5", MyCalculateHash.CalculateMD5FromString(BodyString));
 
-                                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastStatusCode, ref RequestLastStatusDescription, ref RequestLastResponseString, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
-                                        WriteToLog(RequestLastResponseString, 3);
+                                        RequestSuccessful = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RestoreHeaders, BodyString, S3ErrorRetries, ref RequestLastErrorNumber, ref RequestLastErrorDescription, ref RequestLastLogData, ref RequestHeaders, ref RequestLastHttpStatusCode, ref RequestLastHttpStatusDescription, ref RequestLastHttpResponseHeaders, ref RequestLastHttpResponseString);
+                                        WriteToLog(RequestLastLogData, 3);
                                         if (RequestSuccessful)
                                         {
                                             //Nothing to do, request for restore has been made
@@ -421,7 +421,7 @@ namespace S3Sync
                                         else
                                         {
                                             WriteToLogForConsole("   ***Error, requesting restore from Glacier failed.", 1);
-                                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                            RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastErrorNumber, RequestLastErrorDescription);
                                             WriteToLogForConsole(RequestFailureData, 1);
                                             WriteToLogForConsole("   Canceling sync.", 1);
                                             ExitCode = -1;
@@ -433,7 +433,7 @@ namespace S3Sync
                                 else
                                 {
                                     WriteToLogForConsole("   ***Error, getting the Glacier restore status failed.", 1);
-                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastStatusCode, RequestLastStatusDescription);
+                                    RequestFailureData = FormatErrorData(RequestURL, RequestMethod, RequestHeaders, RequestLastHttpStatusCode, RequestLastHttpStatusDescription, RequestLastHttpResponseHeaders, RequestLastHttpResponseString, RequestLastErrorNumber, RequestLastErrorDescription);
                                     WriteToLogForConsole(RequestFailureData, 1);
                                     WriteToLogForConsole("   Canceling sync.", 1);
                                     ExitCode = -1;

@@ -306,16 +306,16 @@ namespace S3Sync
                     UploadHeadersDictionaryHEAD.Add(UploadHeader.Key, UploadHeader.Value);
                 }
             }
-            int ResponseHttpStatusCode = 0;
-            string ResponseHttpStatusCodeDescription = "";
-            string ResponseBody = "";
-            int ResponseWebExceptionStatus = 0;
-            string ResponseErrorMessage = "";
+            int ErrorNumber = 0;
+            string ErrorDescription = "";
+            string LogData = "";
+            int ResponseStatusCode = 0;
+            string ResponseStatusDescription = "";
             Dictionary<string, string> ResponseHttpHeadersDictionary = new Dictionary<string, string>();
-            string ResponseWebExceptionResponseBody = "";
+            string ResponseString = "";
             bool bRequestSuccess;
-            bRequestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, "", S3ErrorRetries, ref ResponseHttpStatusCode, ref ResponseHttpStatusCodeDescription, ref ResponseBody, ref UploadHeadersDictionaryHEAD, ref ResponseWebExceptionStatus, ref ResponseErrorMessage, ref ResponseHttpHeadersDictionary, ref ResponseWebExceptionResponseBody);
-            WriteToLog(ResponseBody, 3);
+            bRequestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref UploadHeadersDictionaryHEAD, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHttpHeadersDictionary, ref ResponseString);
+            WriteToLog(LogData, 3);
             if (bRequestSuccess)
             {
                 if (ResponseHttpHeadersDictionary.ContainsKey("x-amz-meta-local-date-modified"))
@@ -331,7 +331,7 @@ namespace S3Sync
             {
                 LocalDateModified = -2;
                 WriteToLog("***Error, getting LocalDateModified for S3 file failed.   KeyName=" + KeyName, 1);
-                string FormattedErrorData = FormatErrorData(RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, ResponseWebExceptionStatus, ResponseErrorMessage, ResponseHttpHeadersDictionary, ResponseWebExceptionResponseBody, ResponseHttpStatusCode, ResponseHttpStatusCodeDescription);
+                string FormattedErrorData = FormatErrorData(RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, ResponseStatusCode, ResponseStatusDescription, ResponseHttpHeadersDictionary, ResponseString, ErrorNumber, ErrorDescription);
                 WriteToLog(FormattedErrorData, 1);
                 WriteToLog("Canceling sync.", 1);
                 Program.ExitCode = -1;
@@ -357,16 +357,16 @@ namespace S3Sync
                     UploadHeadersDictionaryHEAD.Add(UploadHeader.Key, UploadHeader.Value);
                 }
             }
-            int ResponseHttpStatusCode = 0;
-            string ResponseHttpStatusCodeDescription = "";
-            string ResponseBody = "";
-            int ResponseWebExceptionStatus = 0;
-            string ResponseErrorMessage = "";
+            int ErrorNumber = 0;
+            string ErrorDescription = "";
+            string LogData = "";
+            int ResponseStatusCode = 0;
+            string ResponseStatusDescription = "";
             Dictionary<string, string> ResponseHttpHeadersDictionary = new Dictionary<string, string>();
-            string ResponseWebExceptionResponseBody = "";
+            string ResponseString = "";
             bool bRequestSuccess;
-            bRequestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, "", S3ErrorRetries, ref ResponseHttpStatusCode, ref ResponseHttpStatusCodeDescription, ref ResponseBody, ref UploadHeadersDictionaryHEAD, ref ResponseWebExceptionStatus, ref ResponseErrorMessage, ref ResponseHttpHeadersDictionary, ref ResponseWebExceptionResponseBody);
-            WriteToLog(ResponseBody, 3);
+            bRequestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref UploadHeadersDictionaryHEAD, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHttpHeadersDictionary, ref ResponseString);
+            WriteToLog(LogData, 3);
             if (bRequestSuccess)
             {
                 //Convert the Amazon S3 LastModified to Universal Sortable format.
@@ -386,7 +386,7 @@ namespace S3Sync
             else
             {
                 WriteToLog("***Error, getting properties for S3 file failed.   KeyName=" + KeyName, 1);
-                string FormattedErrorData = FormatErrorData(RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, ResponseWebExceptionStatus, ResponseErrorMessage, ResponseHttpHeadersDictionary, ResponseWebExceptionResponseBody, ResponseHttpStatusCode, ResponseHttpStatusCodeDescription);
+                string FormattedErrorData = FormatErrorData(RequestURL, RequestMethod, UploadHeadersDictionaryHEAD, ResponseStatusCode, ResponseStatusDescription, ResponseHttpHeadersDictionary, ResponseString, ErrorNumber, ErrorDescription);
                 WriteToLog(FormattedErrorData, 1);
                 WriteToLog("Canceling sync.", 1);
                 Program.ExitCode = -1;

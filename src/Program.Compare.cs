@@ -769,14 +769,14 @@ namespace S3Sync
                         string AWSRequestURL;
                         string AWSRequestMethod;
                         bool Success;
-                        int HTTPStatusCode = 0;
-                        string HTTPStatusDescription = "";
-                        string StatusDescription = "";
+                        int ErrorNumber = 0;
+                        string ErrorDescription = "";
+                        string LogData = "";
                         Dictionary<string, string> tempUploadHeadersDictionary = new Dictionary<string, string>();
-                        int ResponseBodyByteCount = 0;
-                        string ResponseBodyString = "";
+                        int ResponseStatusCode = 0;
+                        string ResponseStatusDescription = "";
                         Dictionary<string, string> ResponseHeadersDictionary = new Dictionary<string, string>();
-                        string ExceptionMessage = "";
+                        string ResponseString = "";
 
                         AWSRequestURL = RESTForAWS.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key, "");
                         AWSRequestMethod = "HEAD";
@@ -787,8 +787,8 @@ namespace S3Sync
                                 tempUploadHeadersDictionary.Add(headerKeyValuePair.Key, headerKeyValuePair.Value);
                             }
                         }
-                        Success = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, AWSRequestURL, AWSRequestMethod, tempUploadHeadersDictionary, "", S3ErrorRetries, ref HTTPStatusCode, ref HTTPStatusDescription, ref StatusDescription, ref tempUploadHeadersDictionary, ref ResponseBodyByteCount, ref ResponseBodyString, ref ResponseHeadersDictionary, ref ExceptionMessage);
-                        WriteToLog(StatusDescription, MinVerbosity: 3);
+                        Success = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, AWSRequestURL, AWSRequestMethod, tempUploadHeadersDictionary, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref tempUploadHeadersDictionary, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeadersDictionary, ref ResponseString);
+                        WriteToLog(LogData, MinVerbosity: 3);
 
                         if (Success)
                         {
@@ -817,7 +817,7 @@ namespace S3Sync
                             // Unknown error.
                             localDateModifiedInAWS = -2;
                             WriteToLog("***Error, getting timestamp for S3 file failed.   KeyName=" + MyKeyValuePair.Key, MinVerbosity: 1);
-                            string errorString = FormatErrorData(AWSRequestURL, AWSRequestMethod, tempUploadHeadersDictionary, ResponseBodyByteCount, ResponseBodyString, ResponseHeadersDictionary, ExceptionMessage, HTTPStatusCode, HTTPStatusDescription);
+                            string errorString = FormatErrorData(AWSRequestURL, AWSRequestMethod, tempUploadHeadersDictionary, ResponseStatusCode, ResponseStatusDescription, ResponseHeadersDictionary, ResponseString, ErrorNumber, ErrorDescription);
                             WriteToLog(errorString, MinVerbosity: 1);
                             WriteToLog("Canceling sync.", MinVerbosity: 1);
                             ExitCode = -1;

@@ -776,7 +776,7 @@ namespace S3Sync
             //Find the bucket's region by doing a GetBucketLocation request.
             //If RequestEndpoint is filled, the region is deduced from it
             SprightlySoftAWS.REST RequestLocation = new SprightlySoftAWS.REST();
-            Int32 apiRequestTime = 0;
+            Int32 errorNumber = 0;
             String RequestURL = "";
             String RequestMethod = "";
             Dictionary<String, String> RequestedHeaders = new Dictionary<String, String>();
@@ -784,8 +784,8 @@ namespace S3Sync
             String responseDescription = "";
             String responseBody = "";
             Dictionary<string, string> responseHeaders = new Dictionary<String, String>();
-            String DebugLog = "";
-            String jsonString = "";
+            String errorDescription = "";
+            String logData = "";
 
             if (ExitCode == 0)
             {
@@ -806,8 +806,8 @@ namespace S3Sync
                     }
 
                     RequestMethod = "GET";
-                    Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref apiRequestTime, ref DebugLog, ref jsonString, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
-                    WriteToLog(jsonString, 3);
+                    Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref errorNumber, ref errorDescription, ref logData, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
+                    WriteToLog(logData, 3);
 
                     if (requestSuccess)
                     {
@@ -890,7 +890,7 @@ namespace S3Sync
                         {
                             WriteToLog("***Error, looking up the RequestEndpoint failed.", 1);
                         }
-                        String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, apiRequestTime, DebugLog);
+                        String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, errorNumber, errorDescription);
                         WriteToLog(strDebugInfo, 1);
                         ExitCode = -1;
                         WriteToLog("Canceling sync.", 1);
@@ -916,8 +916,8 @@ namespace S3Sync
                     // Try to list the bucket to verify credentials are correct
                     RequestURL = RequestLocation.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, "", "");
                     RequestMethod = "GET";
-                    Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref apiRequestTime, ref DebugLog, ref jsonString, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
-                    WriteToLog(jsonString, 3);
+                    Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref errorNumber, ref errorDescription, ref logData, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
+                    WriteToLog(logData, 3);
 
                     if (!requestSuccess)
                     {
@@ -929,7 +929,7 @@ namespace S3Sync
                         {
                             WriteToLog("***Error, listing the bucket failed.", 1);
                         }
-                        String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, apiRequestTime, DebugLog);
+                        String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, errorNumber, errorDescription);
                         WriteToLog(strDebugInfo, 1);
                         ExitCode = -1;
                         WriteToLog("Canceling sync.", 1);
@@ -956,8 +956,8 @@ namespace S3Sync
                             RequestURL = RequestLocation.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, s3ConfirmPath, "");
                             RequestMethod = "HEAD";
                             RequestedHeaders = new Dictionary<string, string>();
-                            Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestedHeaders, "", S3ErrorRetries, ref apiRequestTime, ref DebugLog, ref jsonString, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
-                            WriteToLog(jsonString, 3);
+                            Boolean requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, RequestedHeaders, "", S3ErrorRetries, ref errorNumber, ref errorDescription, ref logData, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
+                            WriteToLog(logData, 3);
 
                             if (requestSuccess)
                             {
@@ -982,8 +982,8 @@ namespace S3Sync
 
                                         RequestURL = RequestLocation.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, s3ConfirmPath, "");
                                         RequestMethod = "PUT";
-                                        requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, httpHeaders, "", S3ErrorRetries, ref apiRequestTime, ref DebugLog, ref jsonString, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
-                                        WriteToLog(jsonString, 3);
+                                        requestSuccess = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, httpHeaders, "", S3ErrorRetries, ref errorNumber, ref errorDescription, ref logData, ref RequestedHeaders, ref responseCode, ref responseDescription, ref responseHeaders, ref responseBody);
+                                        WriteToLog(logData, 3);
 
                                         if (requestSuccess)
                                         {
@@ -992,7 +992,7 @@ namespace S3Sync
                                         else
                                         {
                                             WriteToLog("***Error, creating folder on S3 failed.", 1);
-                                            String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, apiRequestTime, DebugLog);
+                                            String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, errorNumber, errorDescription);
                                             WriteToLog(strDebugInfo, 1);
 
                                             WriteToLog("Canceling sync.", 1);
@@ -1004,7 +1004,7 @@ namespace S3Sync
                                 else
                                 {
                                     WriteToLog("***Error, checking if S3FolderKeyName exists failed.", 1);
-                                    String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, apiRequestTime, DebugLog);
+                                    String strDebugInfo = FormatErrorData(RequestURL, RequestMethod, RequestedHeaders, responseCode, responseDescription, responseHeaders, responseBody, errorNumber, errorDescription);
                                     WriteToLog(strDebugInfo, 1);
                                     WriteToLog("Canceling sync.", 1);
                                     ExitCode = -1;
