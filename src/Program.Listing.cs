@@ -232,7 +232,7 @@ namespace S3Sync
             string ResponseString = "";
             int MaxKeys = 1000;
             string PageResults;
-            string Marker = "";
+            string Delimiter = "";
 
             //The marker for the next page of results.
             string NextMarker = "";
@@ -244,12 +244,12 @@ namespace S3Sync
             Int64 Size;
 
             bool IsTruncated = true;
-            Dictionary<String, Object> FDFileHeader;
+            Dictionary<String, Object> FileHeader;
 
             while (IsTruncated == true)
             {
                 //Bucket List REST Requests
-                PageResults = "?delimiter=" + Uri.EscapeDataString(Marker) + "&prefix=" + Uri.EscapeDataString(S3FolderKeyName) + "&marker=" + Uri.EscapeDataString(NextMarker) + "&max-keys=" + MaxKeys;  //New for directory support
+                PageResults = "?delimiter=" + Uri.EscapeDataString(Delimiter) + "&prefix=" + Uri.EscapeDataString(S3FolderKeyName) + "&marker=" + Uri.EscapeDataString(NextMarker) + "&max-keys=" + MaxKeys;  //New for directory support
                 RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, "", PageResults);
                 RequestMethod = "GET";
                 RetVal = MakeS3Request(AWSAccessKeyId, AWSSecretAccessKey, BucketName, RequestURL, RequestMethod, null, "", S3ErrorRetries, ref ErrorNumber, ref ErrorDescription, ref LogData, ref RequestHeaders, ref ResponseStatusCode, ref ResponseStatusDescription, ref ResponseHeaders, ref ResponseString);
@@ -278,7 +278,7 @@ namespace S3Sync
                     XmlNodeList ContentsXMLNodes = xmlDoc.SelectNodes("/amz:ListBucketResult/amz:Contents", xmlns);  //New for namespace support
                     foreach (XmlNode currentXMLNode in ContentsXMLNodes)
                     {
-                        FDFileHeader = new Dictionary<string, object>();
+                        FileHeader = new Dictionary<string, object>();
 
                         //Notice the use of the namespace manager here
                         xmlnode = currentXMLNode.SelectSingleNode("amz:Key", xmlns);  //New for namespace support
@@ -299,13 +299,13 @@ namespace S3Sync
 
                         if (KeyName != S3FolderKeyName)  //New for directory support, should probably not include these folders
                         {
-                            FDFileHeader.Add("LastModified", LastModified);
-                            FDFileHeader.Add("ETag", ETag);
-                            FDFileHeader.Add("StorageClass", StorageClass);
-                            FDFileHeader.Add("Size", Size);
+                            FileHeader.Add("LastModified", LastModified);
+                            FileHeader.Add("ETag", ETag);
+                            FileHeader.Add("StorageClass", StorageClass);
+                            FileHeader.Add("Size", Size);
                             try
                             {
-                                FullRemoteSortedDictionary.Add(KeyName, FDFileHeader);  //We are setting this in a new data structure
+                                FullRemoteSortedDictionary.Add(KeyName, FileHeader);  //We are setting this in a new data structure
                             }
                             catch (Exception error)
                             {
@@ -314,14 +314,14 @@ namespace S3Sync
                         }
 
                         //Without a delimiter the last key is used as the next marker
-                        if (Marker == "")  //New for directory support
+                        if (Delimiter == "")  //New for directory support
                         {
                             NextMarker = KeyName;
                         }
                     }
 
                     //If we are using a delimiter then we also read the common prefixes
-                    if (Marker != "")   //New for directory support
+                    if (Delimiter != "")   //New for directory support
                     {
                         ContentsXMLNodes = xmlDoc.SelectNodes("/amz:ListBucketResult/amz:CommonPrefixes", xmlns);
                         foreach (XmlNode currentXMLNode in ContentsXMLNodes)
@@ -456,16 +456,16 @@ namespace S3Sync
 
         static void GetFullLocalSortedDictionary(string BaseFolder, string CurrentFolder, ref SortedDictionary<String, Object> FullLocalSortedDictionary, ref SortedDictionary<String, Object> IncludedLocalSortedDictionary, ref SortedDictionary<String, Object> ExcludedLocalSortedDictionary)
         {
-            string[] FilesCTI = { };
+            string[] Files = { };
             bool FolderListIsValid = false;
-            Int64 FileCTILength = 0;
-            DateTime FileCTILastWriteTime = DateTime.MinValue;
+            Int64 FileLength = 0;
+            DateTime FileLastWriteTime = DateTime.MinValue;
             Dictionary<String, Object> FileHeader;
             
             //New Improvement
             try
             {
-                FilesCTI = MyFileSystemCaller.GetFiles(CurrentFolder);
+                Files = MyFileSystemCaller.GetFiles(CurrentFolder);
                 FolderListIsValid = true;
             }
             catch (Exception error)
@@ -484,16 +484,16 @@ namespace S3Sync
                 //Construct our KeyName to be stored in the .NET data structure, and also add any excludes.
                 string FileName;
                 string[] SubFolders;
-                foreach (string File in FilesCTI)
+                foreach (string File in Files)
                 {
                     //Get the attributes about the files here.
-                    bool FileCTIAttributesHasBeenFound = false;
+                    bool FileAttributesHasBeenFound = false;
 
                     try
                     {
-                        FileCTILength = MyFileSystemCaller.FileInfoLength(File);
-                        FileCTILastWriteTime = MyFileSystemCaller.FileInfoLastWriteTime(File);
-                        FileCTIAttributesHasBeenFound = true;
+                        FileLength = MyFileSystemCaller.FileInfoLength(File);
+                        FileLastWriteTime = MyFileSystemCaller.FileInfoLastWriteTime(File);
+                        FileAttributesHasBeenFound = true;
                     }
                     catch (Exception error)
                     {
@@ -505,11 +505,11 @@ namespace S3Sync
                         }
                     }
 
-                    if (FileCTIAttributesHasBeenFound == true)
+                    if (FileAttributesHasBeenFound == true)
                     {
                         FileHeader = new Dictionary<string, object>();
-                        FileHeader.Add("Size", FileCTILength);
-                        FileHeader.Add("Modified", FileCTILastWriteTime.ToFileTimeUtc());
+                        FileHeader.Add("Size", FileLength);
+                        FileHeader.Add("Modified", FileLastWriteTime.ToFileTimeUtc());
 
                         //Add to main list
                         try
