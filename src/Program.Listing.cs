@@ -17,11 +17,11 @@ namespace S3Sync
         static bool DownloadFileFromS3(string AWSAccessKeyId, string AWSSecretAccessKey, string BucketName, string RequestURL, string RequestMethod, Dictionary<String, String> UserInputRequestHeaders, string LocalFile, Int64 OffsetStart, Int64 OffsetEnd, bool AppendToFile, int RetryTimes, Int32 ThreadIndex, ref Int32 ErrorNumber, ref string ErrorDescription, ref string LogData, ref Dictionary<String, String> RequestHeaders, ref Int32 ResponseStatusCode, ref string ResponseStatusDescription, ref Dictionary<String, String> ResponseHeaders, ref string ResponseStringFormatted)
         {
             bool RetVal = true;
-            string Signature;
-            string StringToSign = "";
+            string AuthorizationValue;
+            string Signature = "";
             Dictionary<String, String> RequestHeadersUpdated;
             bool MyAppendToFile = AppendToFile;
-            string RequestPathAndQuery = "";
+            string StringToSign = "";
 
             LogData = "";
 
@@ -110,8 +110,8 @@ namespace S3Sync
                 if (SignatureVersion == "2")
                 {
                     RequestHeadersUpdated.Add("x-amz-date", DateTime.UtcNow.ToString("r"));
-                    Signature = MyDownloadLocal.GetS3AuthorizationValueByParts(BucketName, RequestUri.AbsolutePath, RequestUri.Query, RequestMethod, RequestHeadersUpdated, AWSAccessKeyId, AWSSecretAccessKey);
-                    RequestHeadersUpdated.Add("Authorization", Signature);
+                    AuthorizationValue = MyDownloadLocal.GetS3AuthorizationValueByParts(BucketName, RequestUri.AbsolutePath, RequestUri.Query, RequestMethod, RequestHeadersUpdated, AWSAccessKeyId, AWSSecretAccessKey);
+                    RequestHeadersUpdated.Add("Authorization", AuthorizationValue);
                 }
                 else
                 {
@@ -120,8 +120,8 @@ namespace S3Sync
                     //We need a x-amz-content-sha256 for version 4, it is a SHA256 hash of the string or the file.  We don't support any type of posts yet so for now we can just use the hash of a 0 length string.
                     xAmzContentSha256 = MyCalculateHash.CalculateSHA256FromString("");
                     RequestHeadersUpdated.Add("x-amz-content-sha256", xAmzContentSha256);
-                    Signature = MyREST.GetAWSSignatureVersion4Value(RequestHeadersUpdated, RequestURL, "s3", Region, RequestMethod, xAmzContentSha256, AWSAccessKeyId, AWSSecretAccessKey, ref StringToSign, ref RequestPathAndQuery);
-                    RequestHeadersUpdated.Add("Authorization", Signature);
+                    AuthorizationValue = MyREST.GetAWSSignatureVersion4Value(RequestHeadersUpdated, RequestURL, "s3", Region, RequestMethod, xAmzContentSha256, AWSAccessKeyId, AWSSecretAccessKey, ref Signature, ref StringToSign);
+                    RequestHeadersUpdated.Add("Authorization", AuthorizationValue);
                 }
                 
                 LogData = LogData + Environment.NewLine + "-Download Started " + DateTime.Now.ToString() + Environment.NewLine;

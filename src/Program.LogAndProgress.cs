@@ -28,11 +28,11 @@ namespace S3Sync
 
             Uri RequestUri = new Uri(RequestURL);
             Dictionary<string, string> requestHeaders;
-            string v2Signature;
+            string AuthorizationValue;
 
             REST MyREST = new REST();
-            string v4DateTimeString = "";
-            string v4CredentialString = "";
+            string Signature = "";
+            string StringToSign = "";
 
             UploadEstimate MyUploadLocal = new UploadEstimate();
 
@@ -94,15 +94,15 @@ namespace S3Sync
                 if (SignatureVersion == "2")
                 {
                     requestHeaders.Add("x-amz-date", DateTime.UtcNow.ToString("r"));
-                    v2Signature = MyUploadLocal.GetS3AuthorizationValueByParts(BucketName, RequestUri.AbsolutePath, RequestUri.Query, RequestMethod, requestHeaders, AWSAccessKeyId, AWSSecretAccessKey);
-                    requestHeaders.Add("Authorization", v2Signature);
+                    AuthorizationValue = MyUploadLocal.GetS3AuthorizationValueByParts(BucketName, RequestUri.AbsolutePath, RequestUri.Query, RequestMethod, requestHeaders, AWSAccessKeyId, AWSSecretAccessKey);
+                    requestHeaders.Add("Authorization", AuthorizationValue);
                 }
                 else
                 {
                     requestHeaders.Add("x-amz-date", DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture));
                     string HashedPayload = requestHeaders["x-amz-content-sha256"];
-                    v2Signature = MyREST.GetAWSSignatureVersion4Value(requestHeaders, RequestURL, "s3", Region, RequestMethod, HashedPayload, AWSAccessKeyId, AWSSecretAccessKey, ref v4DateTimeString, ref v4CredentialString);
-                    requestHeaders.Add("Authorization", v2Signature);
+                    AuthorizationValue = MyREST.GetAWSSignatureVersion4Value(requestHeaders, RequestURL, "s3", Region, RequestMethod, HashedPayload, AWSAccessKeyId, AWSSecretAccessKey, ref Signature, ref StringToSign);
+                    requestHeaders.Add("Authorization", AuthorizationValue);
                 }
 
                 LogData = LogData + Environment.NewLine;
