@@ -695,19 +695,19 @@ namespace S3Sync
 				while (true)
 				{
 					foundone = false;
-					foreach (KeyValuePair<string, string> RemoteCapsRenameFolder1 in LocalCapsRenameFolderSortedDictionary)
+					foreach (KeyValuePair<string, string> LocalCapsRenameFolder1 in LocalCapsRenameFolderSortedDictionary)
 					{
-						foreach (KeyValuePair<string, string> RemoteCapsRenameFolder2 in LocalCapsRenameFolderSortedDictionary)
+						foreach (KeyValuePair<string, string> LocalCapsRenameFolder2 in LocalCapsRenameFolderSortedDictionary)
 						{
-							if (RemoteCapsRenameFolder1.Key != RemoteCapsRenameFolder2.Key)
+							if (LocalCapsRenameFolder1.Key != LocalCapsRenameFolder2.Key)
 							{
-								if (RemoteCapsRenameFolder2.Key.StartsWith(RemoteCapsRenameFolder1.Key))
+								if (LocalCapsRenameFolder2.Key.StartsWith(LocalCapsRenameFolder1.Key))
 								{
-									string tempKey = RemoteCapsRenameFolder1.Value + RemoteCapsRenameFolder2.Key.Substring(RemoteCapsRenameFolder1.Value.Length);
-									if (tempKey != RemoteCapsRenameFolder2.Key)
+									string tempKey = LocalCapsRenameFolder1.Value + LocalCapsRenameFolder2.Key.Substring(LocalCapsRenameFolder1.Value.Length);
+									if (tempKey != LocalCapsRenameFolder2.Key)
 									{
-										LocalCapsRenameFolderSortedDictionary.Remove(RemoteCapsRenameFolder2.Key);
-										LocalCapsRenameFolderSortedDictionary.Add(tempKey, RemoteCapsRenameFolder2.Value);
+										LocalCapsRenameFolderSortedDictionary.Remove(LocalCapsRenameFolder2.Key);
+										LocalCapsRenameFolderSortedDictionary.Add(tempKey, LocalCapsRenameFolder2.Value);
 										foundone = true;
 										break;
 									}

@@ -159,7 +159,7 @@ namespace S3Sync
         static bool CacheLoadRemote(ref Dictionary<string, object> SettingsDictionary, ref SortedDictionary<string, object> CacheRemoteItemsSortedDictionary)
         {
 
-            bool CacheFileExists = true;
+            bool CacheFileValid = true;
             string CacheFileFullName = CacheGetFullRemoteFilePath();
             string CacheFileData = ReadFileData(CacheFileFullName);
 			WriteToLog("Remote cache file:", 3);
@@ -203,15 +203,15 @@ namespace S3Sync
             catch (Exception e)
             {
                 WriteToLog("The S3 cache is not valid. This sync run as a first time sync. Message=" + e.Message, 1);
-                CacheFileExists = false;
+                CacheFileValid = false;
             }
-            return CacheFileExists;
+            return CacheFileValid;
         }
 
         static bool CacheLoadLocal(ref Dictionary<string, object> SettingsDictionary, ref SortedDictionary<string, object> CacheLocalItemsSortedDictionary)
         {
 
-            bool CacheFileExists = true;
+            bool CacheFileValid = true;
             string CacheFileFullName = CacheGetFullLocalFilePath();
             string CacheFileData = ReadFileData(CacheFileFullName);
 			WriteToLog("Local cache file:", 3);
@@ -263,19 +263,19 @@ namespace S3Sync
             catch (Exception e)
             {
                 WriteToLog("The local cache is not valid. This sync run as a first time sync. Message=" + e.Message, 1);
-                CacheFileExists = false;
+                CacheFileValid = false;
             }
-            return CacheFileExists;
+            return CacheFileValid;
         }
 
         static string ConvertKeyNameToLocalPath(string KeyName)
         {
-            string LocalPath2;
-            LocalPath2 = KeyName;
-            LocalPath2 = LocalPath2.Substring(S3FolderKeyName.Length);
-            LocalPath2 = LocalPath2.Replace(S3FolderDelimiter, LocalFolderDelimiter);
-            LocalPath2 = MyFileSystemCaller.PathCombine(LocalFolderPath, LocalPath2);
-            return LocalPath2;
+            string LocalPath;
+            LocalPath = KeyName;
+            LocalPath = LocalPath.Substring(S3FolderKeyName.Length);
+            LocalPath = LocalPath.Replace(S3FolderDelimiter, LocalFolderDelimiter);
+            LocalPath = MyFileSystemCaller.PathCombine(LocalFolderPath, LocalPath);
+            return LocalPath;
         }
 
         static string ConvertLocalPathToKeyName(string LocalPath)

@@ -35,8 +35,8 @@ namespace S3Sync
                 ResponseHeaders = new Dictionary<string, string>();
            
 
-                Dictionary<string, object> Dictionary1 = (Dictionary<string, object>)MyKeyValuePair.Value;
-                if (Dictionary1["ETag"].ToString().Contains("-"))
+                Dictionary<string, object> PropertiesDictionary = (Dictionary<string, object>)MyKeyValuePair.Value;
+                if (PropertiesDictionary["ETag"].ToString().Contains("-"))
                 {
                     WriteToLog("   Getting ETag for S3 file.   KeyName=" + MyKeyValuePair.Key, 2);
                     RequestURL = REST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, MyKeyValuePair.Key,"");
@@ -57,13 +57,13 @@ namespace S3Sync
                     {
                         if (ResponseHeaders.ContainsKey("x-amz-meta-multipart-etag"))
                         {
-                            Dictionary1["MultipartETag"] = ResponseHeaders["x-amz-meta-multipart-etag"];    //Keep track of ETag in meta-data field also
+                            PropertiesDictionary["MultipartETag"] = ResponseHeaders["x-amz-meta-multipart-etag"];    //Keep track of ETag in meta-data field also
                         }
                         if (ResponseHeaders.ContainsKey("x-amz-meta-local-date-modified"))
                         {
-                            if (!Dictionary1.ContainsKey("LocalDateModified"))
+                            if (!PropertiesDictionary.ContainsKey("LocalDateModified"))
                             {
-                                Dictionary1.Add("LocalDateModified", Convert.ToInt64(ResponseHeaders["x-amz-meta-local-date-modified"]));
+                                PropertiesDictionary.Add("LocalDateModified", Convert.ToInt64(ResponseHeaders["x-amz-meta-local-date-modified"]));
                             }
                         }                        
                     }
@@ -117,8 +117,8 @@ namespace S3Sync
                 {
                     ETagsCalculated++;
 
-                    Dictionary<String, Object> Dictionary1 = (Dictionary<String, Object>)MyKeyValuePair.Value;
-                    Dictionary1.Add("ETag", ETag);
+                    Dictionary<String, Object> PropertiesDictionary = (Dictionary<String, Object>)MyKeyValuePair.Value;
+                    PropertiesDictionary.Add("ETag", ETag);
                 }
 
             }
@@ -151,7 +151,7 @@ namespace S3Sync
             SprightlySoftAWS.S3.CalculateHash CalcHash = new SprightlySoftAWS.S3.CalculateHash();
             String HashOfSendData;
             String StringThatWasSigned = "";
-            String ChunkSignature = "";
+            String Signature = "";
 
 
             for (int Retries = 0; Retries <= RetryTimes; Retries++)
@@ -183,7 +183,7 @@ namespace S3Sync
                     RequestHeadersCombined.Add("x-amz-date", DateTime.UtcNow.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture));
                     HashOfSendData = CalcHash.CalculateSHA256FromString(SendData);
                     RequestHeadersCombined.Add("x-amz-content-sha256", HashOfSendData);
-                    AuthorizationValue = REST.GetAWSSignatureVersion4Value(RequestHeadersCombined, RequestURL, "s3", Region, RequestMethod, HashOfSendData, AWSAccessKeyId, AWSSecretAccessKey, ref ChunkSignature, ref StringThatWasSigned);
+                    AuthorizationValue = REST.GetAWSSignatureVersion4Value(RequestHeadersCombined, RequestURL, "s3", Region, RequestMethod, HashOfSendData, AWSAccessKeyId, AWSSecretAccessKey, ref Signature, ref StringThatWasSigned);
 
                     RequestHeadersCombined.Add("Authorization", AuthorizationValue);
                 }                

@@ -259,29 +259,29 @@ namespace S3Sync
             WriteToLog("", 1);
             WriteToLog("Program started.   Version=" + GetVersion() + "   MachineName=" + Environment.MachineName + "   " + DateTime.Now, 1);
             WriteToLog("", 1);
-            String firstLine;
+            String commandLine;
             if (args.Length == 0)
             {
                 WriteToLog("Command line arguments=", 1);
             }
             else
             {
-                firstLine = string.Join(" ", args);
+                commandLine = string.Join(" ", args);
                 if (AWSSecretAccessKey != "")
                 {
-                    if (firstLine.Contains(AWSSecretAccessKey))
+                    if (commandLine.Contains(AWSSecretAccessKey))
                     {
-                        firstLine = firstLine.Replace(AWSSecretAccessKey, new string('*', AWSSecretAccessKey.Length));
+                        commandLine = commandLine.Replace(AWSSecretAccessKey, new string('*', AWSSecretAccessKey.Length));
                     }
                 }
                 if (EmailSmtpPassword != "")
                 {
-                    if (firstLine.Contains(EmailSmtpPassword))
+                    if (commandLine.Contains(EmailSmtpPassword))
                     {
-                        firstLine = firstLine.Replace(EmailSmtpPassword, new string('*', EmailSmtpPassword.Length));
+                        commandLine = commandLine.Replace(EmailSmtpPassword, new string('*', EmailSmtpPassword.Length));
                     }
                 }
-                WriteToLog("Command line arguments=" + firstLine, 1);
+                WriteToLog("Command line arguments=" + commandLine, 1);
             }
             WriteToLog("", 1);
             WriteToLog("Input parameters:", 1);
@@ -1057,11 +1057,11 @@ namespace S3Sync
                 WriteToLog("Enumerating S3 and local files.", 1);
 
                 //Get S3 and local items in parallel using BackgroundWorker
-                BackgroundWorker bw1 = new BackgroundWorker();
-                BackgroundWorker bw2 = new BackgroundWorker();
+                BackgroundWorker S3ListWorker = new BackgroundWorker();
+                BackgroundWorker LocalListWorker = new BackgroundWorker();
                 int WorkersCompleted = 0;
 
-                bw1.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                S3ListWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                 {
                     if (e.Error != null)
                     {
@@ -1072,11 +1072,11 @@ namespace S3Sync
                     }
                     Interlocked.Increment(ref WorkersCompleted);
                 };
-                bw1.DoWork += (object sender, DoWorkEventArgs e) =>
+                S3ListWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                 {
                     GetFullRemoteSortedDictionary(ref FullRemoteSortedDictionary);
                 };
-                bw2.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                LocalListWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                 {
                     if (e.Error != null)
                     {
@@ -1087,20 +1087,20 @@ namespace S3Sync
                     }
                     Interlocked.Increment(ref WorkersCompleted);
                 };
-                bw2.DoWork += (object sender, DoWorkEventArgs e) =>
+                LocalListWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                 {
                     GetFullLocalSortedDictionary(LocalFolderPath, LocalFolderPath, ref FullLocalSortedDictionary, ref IncludedLocalSortedDictionary, ref ExcludedLocalSortedDictionary);
                 };
-                bw1.RunWorkerAsync();
-                bw2.RunWorkerAsync();
+                S3ListWorker.RunWorkerAsync();
+                LocalListWorker.RunWorkerAsync();
                 while (WorkersCompleted < 2)
                 {
                     // Update progress
                     if (ShowTransferProgress)
                     {
                         ProgressLineCount = 2;
-                        Console.WriteLine("S3 item count = " + FullRemoteSortedDictionary.Count.ToString("N0") + "   In progress = " + bw1.IsBusy.ToString());
-                        Console.WriteLine("Local item count = " + FullLocalSortedDictionary.Count.ToString("N0") + "   In progress = " + bw2.IsBusy.ToString());
+                        Console.WriteLine("S3 item count = " + FullRemoteSortedDictionary.Count.ToString("N0") + "   In progress = " + S3ListWorker.IsBusy.ToString());
+                        Console.WriteLine("Local item count = " + FullLocalSortedDictionary.Count.ToString("N0") + "   In progress = " + LocalListWorker.IsBusy.ToString());
                         // Save position
                         Console.SetCursorPosition(0, Console.CursorTop - ProgressLineCount);
                     }
@@ -1434,9 +1434,9 @@ namespace S3Sync
                     WriteToLog("Calculating ETag for local files. Items to process: " + IncludedLocalSortedDictionary.Count.ToString("N0"), 1);
 
                     //Get the ETag for local files using a thread
-                    BackgroundWorker bw4 = new BackgroundWorker();
+                    BackgroundWorker LocalETagWorker = new BackgroundWorker();
                     int WorkersCompleted = 0;
-                    bw4.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                    LocalETagWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                     {
                         if (e.Error != null)
                         {
@@ -1447,12 +1447,12 @@ namespace S3Sync
                         }
                         Interlocked.Increment(ref WorkersCompleted);
                     };
-                    bw4.DoWork += (object sender, DoWorkEventArgs e) =>
+                    LocalETagWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
                         //Populate the IncludedLocalSortedDictionary dictionary with ETag property for local files
                         PopulateLocalETagProperty(ref IncludedLocalSortedDictionary);
                     };
-                    bw4.RunWorkerAsync();
+                    LocalETagWorker.RunWorkerAsync();
 
                     while (WorkersCompleted < 1)
                     {
@@ -1500,9 +1500,9 @@ namespace S3Sync
                         {
                             WriteToLog("Getting LocalDateModified timestamp for S3 files during first time sync. Items to process: " + ItemsToProcess.ToString("N0"), 1);
                         }
-                        BackgroundWorker bw5 = new BackgroundWorker();
+                        BackgroundWorker S3TimestampWorker = new BackgroundWorker();
                         int WorkersCompleted = 0;
-                        bw5.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                        S3TimestampWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                        {
                            if (e.Error != null)
                            {
@@ -1513,11 +1513,11 @@ namespace S3Sync
                            }
                            Interlocked.Increment(ref WorkersCompleted);
                        };
-                        bw5.DoWork += (object sender, DoWorkEventArgs e) =>
+                        S3TimestampWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                        {
                            PopulateRemoteTimestampProperty(ref IncludedRemoteSortedDictionary);
                        };
-                        bw5.RunWorkerAsync();
+                        S3TimestampWorker.RunWorkerAsync();
                         while (WorkersCompleted < 1)
                         {
                             // Update progress
@@ -1871,22 +1871,22 @@ namespace S3Sync
                 if (CacheWillBeUsed)
                 {
                     //Compare remote list to remote cache file
-                    Dictionary<String, Object> FilesToDeleteFromListRemote = new Dictionary<string, object>();
+                    Dictionary<String, Object> RemoteUpdates = new Dictionary<string, object>();
 
-                    CompareRemoteListToRemoteCache(ref tempIncludedRemoteSortedDictionary, ref remoteCacheItems, ref FilesToDeleteFromListRemote, ref tempIncludedLocalSortedDictionary);
+                    CompareRemoteListToRemoteCache(ref tempIncludedRemoteSortedDictionary, ref remoteCacheItems, ref RemoteUpdates, ref tempIncludedLocalSortedDictionary);
 
                     //Compare local list to local cache file
-                    Dictionary<String, Object> FilesToDeleteFromListLocal = new Dictionary<string, object>();
+                    Dictionary<String, Object> LocalUpdates = new Dictionary<string, object>();
 
-                    CompareLocalListToLocalCache(ref tempIncludedLocalSortedDictionary, ref localCacheItems, ref FilesToDeleteFromListLocal, ref tempIncludedRemoteSortedDictionary);
+                    CompareLocalListToLocalCache(ref tempIncludedLocalSortedDictionary, ref localCacheItems, ref LocalUpdates, ref tempIncludedRemoteSortedDictionary);
 
                     //Get a list of folders that have a case-only change in the name
-                    GetCapsRenameFoldersCheckForConflicts(ref FilesToDeleteFromListRemote, ref FilesToDeleteFromListLocal, ref RenameFoldersCaps, ref RenameFoldersLocal);
+                    GetCapsRenameFoldersCheckForConflicts(ref RemoteUpdates, ref LocalUpdates, ref RenameFoldersCaps, ref RenameFoldersLocal);
 
                     //Compare for bidirectional sync
                     if (ExitCode != -1)
                     {
-                        CompareForBidirectionalSync(ref FilesToDeleteFromListLocal, ref FilesToDeleteFromListRemote, ref Uploads, ref Downloads, ref LocalFilesToRename, ref RemoteFilesToRename, ref RenameLocal, ref RenameRemote, ref LocalItemsToDelete, ref RemoteItemsToDelete, ref tempIncludedLocalSortedDictionary, ref tempIncludedRemoteSortedDictionary, ref localCacheItems, ref remoteCacheItems, ref RenameFoldersCaps);
+                        CompareForBidirectionalSync(ref LocalUpdates, ref RemoteUpdates, ref Uploads, ref Downloads, ref LocalFilesToRename, ref RemoteFilesToRename, ref RenameLocal, ref RenameRemote, ref LocalItemsToDelete, ref RemoteItemsToDelete, ref tempIncludedLocalSortedDictionary, ref tempIncludedRemoteSortedDictionary, ref localCacheItems, ref remoteCacheItems, ref RenameFoldersCaps);
                     }
                 }
                 else
@@ -1945,8 +1945,8 @@ namespace S3Sync
                 WriteToLog(msg, 2);
                 string NewNameTimestampPart = ProgramExecuteDateTime.ToString("yyyy-MM-dd HH.mm.ss");
 
-                SortedDictionary<String, Object> UploadsWithMacCaseConflict = new SortedDictionary<String, Object>(Uploads, StringComparer.Ordinal);
-                SortedDictionary<String, Object> DownloadsWithMacCaseConflict = new SortedDictionary<String, Object>(Downloads, StringComparer.Ordinal);
+                SortedDictionary<String, Object> UploadsWithRenamedFiles = new SortedDictionary<String, Object>(Uploads, StringComparer.Ordinal);
+                SortedDictionary<String, Object> DownloadsWithRenamedFiles = new SortedDictionary<String, Object>(Downloads, StringComparer.Ordinal);
                 Int64 TotalBytesToDownload = 0;
                 Int64 TotalBytesToUpload = 0;
 
@@ -1980,7 +1980,7 @@ namespace S3Sync
                     msg = msg + "   DiffReason=" + dic["DiffReason"];
                     WriteToLog(msg, 2);
 
-                    DownloadsWithMacCaseConflict.Add(NewName, dic);
+                    DownloadsWithRenamedFiles.Add(NewName, dic);
                     FilesRemoteRenamed++;
                 }
 
@@ -2002,7 +2002,7 @@ namespace S3Sync
                     msg = msg + "   DiffReason=" + dic["DiffReason"];
                     WriteToLog(msg, 2);
 
-                    UploadsWithMacCaseConflict.Add(NewName, dic);
+                    UploadsWithRenamedFiles.Add(NewName, dic);
                     FilesLocalRenamed++;
                 }
 
@@ -2061,7 +2061,7 @@ namespace S3Sync
                 }
 
                 //5.  Downloads
-                foreach (KeyValuePair<string, Object> pair in DownloadsWithMacCaseConflict)
+                foreach (KeyValuePair<string, Object> pair in DownloadsWithRenamedFiles)
                 {
                     string s3Key = pair.Key;
                     Dictionary<string, Object> dic = (Dictionary<string, Object>)pair.Value;
@@ -2096,7 +2096,7 @@ namespace S3Sync
                 }
 
                 //6.  Uploads
-                foreach (KeyValuePair<string, Object> pair in UploadsWithMacCaseConflict)
+                foreach (KeyValuePair<string, Object> pair in UploadsWithRenamedFiles)
                 {
                     string localKey = pair.Key;
                     Dictionary<string, Object> dic = (Dictionary<string, Object>)pair.Value;
@@ -2303,11 +2303,11 @@ namespace S3Sync
                     WriteToLog("Post enumerating S3 and local files.", 1);
 
                     //Get S3 and local items in parallel using BackgroundWorker
-                    BackgroundWorker bw1 = new BackgroundWorker();
-                    BackgroundWorker bw2 = new BackgroundWorker();
+                    BackgroundWorker S3ListWorker = new BackgroundWorker();
+                    BackgroundWorker LocalListWorker = new BackgroundWorker();
                     int WorkersCompleted = 0;
 
-                    bw1.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                    S3ListWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                     {
                         if (e.Error != null)
                         {
@@ -2318,11 +2318,11 @@ namespace S3Sync
                         }
                         Interlocked.Increment(ref WorkersCompleted);
                     };
-                    bw1.DoWork += (object sender, DoWorkEventArgs e) =>
+                    S3ListWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
                         GetFullRemoteSortedDictionary(ref PostFullRemoteSortedDictionary);
                     };
-                    bw2.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
+                    LocalListWorker.RunWorkerCompleted += (object sender, RunWorkerCompletedEventArgs e) =>
                     {
                         if (e.Error != null)
                         {
@@ -2333,20 +2333,20 @@ namespace S3Sync
                         }
                         Interlocked.Increment(ref WorkersCompleted);
                     };
-                    bw2.DoWork += (object sender, DoWorkEventArgs e) =>
+                    LocalListWorker.DoWork += (object sender, DoWorkEventArgs e) =>
                     {
                         GetFullLocalSortedDictionary(LocalFolderPath, LocalFolderPath, ref PostFullLocalSortedDictionary, ref PostIncludedLocalSortedDictionary, ref PostExcludedLocalSortedDictionary);
                     };
-                    bw1.RunWorkerAsync();
-                    bw2.RunWorkerAsync();
+                    S3ListWorker.RunWorkerAsync();
+                    LocalListWorker.RunWorkerAsync();
                     while (WorkersCompleted < 2)
                     {
                         // Update progress
                         if (ShowTransferProgress)
                         {
                             ProgressLineCount = 2;
-                            Console.WriteLine("S3 item count = " + PostFullRemoteSortedDictionary.Count.ToString("N0") + "   In progress = " + bw1.IsBusy.ToString());
-                            Console.WriteLine("Local item count = " + PostFullLocalSortedDictionary.Count.ToString("N0") + "   In progress = " + bw2.IsBusy.ToString());
+                            Console.WriteLine("S3 item count = " + PostFullRemoteSortedDictionary.Count.ToString("N0") + "   In progress = " + S3ListWorker.IsBusy.ToString());
+                            Console.WriteLine("Local item count = " + PostFullLocalSortedDictionary.Count.ToString("N0") + "   In progress = " + LocalListWorker.IsBusy.ToString());
                             // Save position
                             Console.SetCursorPosition(0, Console.CursorTop - ProgressLineCount);
                         }

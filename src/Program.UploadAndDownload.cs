@@ -45,7 +45,7 @@ namespace S3Sync
             string LogData = "";
 
             string UploadId = "";
-            string KeyMarker;
+            string PartNumberMarker;
             Dictionary<string, string> Headers;
 
             string PostXML;
@@ -250,16 +250,16 @@ namespace S3Sync
                 {
                     UploadTransferThreadsArray[ThreadIndex].Message = "Listing parts.";
                     SortedDictionary<int, string> PartsSortedDictionary = new SortedDictionary<int, string>();
-                    KeyMarker = "";
+                    PartNumberMarker = "";
 
                     bool IsTruncated = false;
 
                     do
                     {
                         PostXML = "?uploadId=" + Uri.EscapeDataString(UploadId) + "&max-parts=1000";
-                        if (KeyMarker != "")
+                        if (PartNumberMarker != "")
                         {
-                            PostXML += "&part-number-marker=" + KeyMarker;
+                            PostXML += "&part-number-marker=" + PartNumberMarker;
                         }
 
                         RequestURL = MyREST.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, KeyName, PostXML);
@@ -290,11 +290,11 @@ namespace S3Sync
                             foreach (XmlNode Node in XmlNodeListPartList)
                             {
                                 XmlNodeTemp = Node.SelectSingleNode("amz:PartNumber", NamespaceManager);
-                                Int32 TempInt = Convert.ToInt32(XmlNodeTemp.InnerText);
+                                Int32 PartNumber = Convert.ToInt32(XmlNodeTemp.InnerText);
                                 XmlNodeTemp = Node.SelectSingleNode("amz:ETag", NamespaceManager);
-                                string TempString = XmlNodeTemp.InnerText;
-                                TempString = TempString.Replace("\"", "");
-                                PartsSortedDictionary.Add(TempInt, TempString);
+                                string PartETag = XmlNodeTemp.InnerText;
+                                PartETag = PartETag.Replace("\"", "");
+                                PartsSortedDictionary.Add(PartNumber, PartETag);
                             }
 
                             XmlNodeTemp = XmlDoc.SelectSingleNode("amz:ListPartsResult/amz:IsTruncated", NamespaceManager);
@@ -308,7 +308,7 @@ namespace S3Sync
                                 {
                                     IsTruncated = true;
                                     XmlNodeTemp = XmlDoc.SelectSingleNode("amz:ListPartsResult/amz:NextPartNumberMarker", NamespaceManager);
-                                    KeyMarker = XmlNodeTemp.InnerText;
+                                    PartNumberMarker = XmlNodeTemp.InnerText;
                                 }
                                 else
                                 {
