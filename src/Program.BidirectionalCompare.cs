@@ -529,7 +529,7 @@ namespace S3Sync
 					else if (r["UpdateAction"].ToString() == "movedoriginal")
 					{
 						Dictionary<string, object> l = (Dictionary<string, object>)IncludedLocalDictionary[LocalKeyName];
-						l.Add("MovedFinal", (string)r["MovedFinal"]);
+						l.Add("MovedFinal", r["MovedFinal"]);
 						RenameForMovesLocalSortedDictionary.Add(LocalKeyName, l);
 						DownloadSortedDictionary.Remove((string)r["MovedFinal"]);
 					}
@@ -542,7 +542,7 @@ namespace S3Sync
 					}
 					else
 					{
-						throw new Exception("Invalid UpdateAction.  UpdateAction=" + (string)r["UpdateAction"]);
+						throw new Exception("Invalid UpdateAction.  UpdateAction=" + r["UpdateAction"]);
 					}
 				}
 			}

@@ -482,7 +482,6 @@ namespace S3Sync
             if (FolderListIsValid == true)
             {
                 //Construct our KeyName to be stored in the .NET data structure, and also add any excludes.
-                string FileName;
                 string[] SubFolders;
                 foreach (string File in Files)
                 {

@@ -1192,15 +1192,11 @@ namespace S3Sync
                     if (IncludeOnlyS3FilesRegularExpression == "" && IncludeOnlyS3FoldersRegularExpression == "" && ExcludeS3FilesRegularExpression == "" && ExcludeS3FoldersRegularExpression == "")
                     {
                         //Use the full dictionary as the included dictionary when there are no rules
-                        DateTime ApplyBegin = DateTime.Now;
                         IncludedRemoteSortedDictionary = FullRemoteSortedDictionary;
-                        TimeSpan ApplyTime = DateTime.Now.Subtract(ApplyBegin);
                     }
                     else
                     {
-                        DateTime ApplyBegin = DateTime.Now;
                         ApplyRemoteExcludeRules(ref FullRemoteSortedDictionary, ref IncludedRemoteSortedDictionary, ref ExcludedRemoteSortedDictionary);
-                        TimeSpan ApplyTime = DateTime.Now.Subtract(ApplyBegin);
                     }
                 }
             }
@@ -1225,7 +1221,6 @@ namespace S3Sync
                 {
                     WriteToLog("", 1);
                     WriteToLog("A S3 cache file exists. FilePath=" + fullRemoteCacheFilePath, 1);
-                    JsonObject jsonFile = new JsonObject();
                     cacheLoadSuccess = CacheLoadRemote(ref remoteCacheProperties, ref remoteCacheItems);
                     //Compare cache file to current execution and verify that comparison properties are the same
                     if (cacheLoadSuccess)
@@ -1261,7 +1256,6 @@ namespace S3Sync
                 if (CacheWillBeUsed && SyncDirection == "bidirectional" && MyFileSystemCaller.FileExists(fullLocalCacheFilePath))
                 {
                     WriteToLog("A local cache file exists. FilePath=" + fullLocalCacheFilePath, 1);
-                    JsonObject jsonFile = new JsonObject();
                     cacheLoadSuccess = CacheLoadLocal(ref localCacheProperties, ref localCacheItems);
                     //Compare cache file to current execution and verify that comparison properties are the same
                     if (cacheLoadSuccess)
@@ -1269,7 +1263,7 @@ namespace S3Sync
                         //Special case for when LocalFolderPath is a root directory
                         if (MyFileSystemCaller.GetPathRoot(LocalFolderPath) == LocalFolderPath)
                         {
-                            if (Convert.ToString("") != localCacheProperties["LocalFolderPath"].ToString())
+                            if ("" != localCacheProperties["LocalFolderPath"].ToString())
                             {
                                 WriteToLog("The local cache does apply to this run. This sync run as a first time sync. Current LocalFolderPath=" + MyFileSystemCaller.GetDirectoryName(LocalFolderPath).ToLower() + ", cache LocalFolderPath=" + localCacheProperties["LocalFolderPath"].ToString(), 1);
                                 CacheWillBeUsed = false;
@@ -1355,7 +1349,6 @@ namespace S3Sync
                 {
                     WriteToLog("", 1);
                     WriteToLog("A remote cache file exists. FilePath=" + fullRemoteCacheFilePath, 1);
-                    JsonObject jf = new JsonObject();
                     Boolean cacheLoadSuccess = CacheLoadRemote(ref remoteCacheProperties, ref remoteCacheItems);
                     //Compare cache file to current execution and verify that it applies
                     if (cacheLoadSuccess)

@@ -90,7 +90,7 @@ namespace S3Sync
                     DateTimeFormatInfo FormatProvider = new System.Globalization.CultureInfo("en-US", false).DateTimeFormat;
                     ContentLastModified = Convert.ToDateTime(ResponseHeaders["Date"], FormatProvider);
                     NewRemotePropertiesDictionary["LastModified"] = FormatDateISO8601(ContentLastModified.ToUniversalTime());
-                    NewRemotePropertiesDictionary["ETag"] = ((string)ResponseHeaders["ETag"]).Replace("\"", "");
+                    NewRemotePropertiesDictionary["ETag"] = ResponseHeaders["ETag"].Replace("\"", "");
                     NewRemotePropertiesDictionary["Size"] = 0;
 
                     if (RequestHeaders.ContainsKey("x-amz-meta-local-date-modified"))
@@ -461,7 +461,7 @@ namespace S3Sync
                                     string OBJ_ETag;
                                     if (OBJ_ResponseHeaders.ContainsKey("ETag"))
                                     {
-                                        OBJ_ETag = ((string)OBJ_ResponseHeaders["ETag"]).Replace("\"", "");
+                                        OBJ_ETag = OBJ_ResponseHeaders["ETag"].Replace("\"", "");
                                     }
                                     else
                                     {
@@ -550,8 +550,7 @@ namespace S3Sync
                                     {
                                         if (UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter].MultipartThreadInProgress == false && UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter].LogData == "" && MyBackgroundWorkerArray[Counter].IsBusy == false && MyQueue.Count > 0)
                                         {
-                                            object MyObject = MyQueue.Dequeue();
-                                            Hashtable MyHashtable = (Hashtable)MyObject;
+                                            Hashtable MyHashtable = (Hashtable)MyQueue.Dequeue();
                                             MyHashtable.Add("MultipartThreadIndex", Counter);
 
                                             UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[Counter] = new MultipartThreadObject();
@@ -729,7 +728,7 @@ namespace S3Sync
                     DateTimeFormatInfo FormatProvider = new System.Globalization.CultureInfo("en-US", false).DateTimeFormat;
                     ContentLastModified = Convert.ToDateTime(ResponseHeaders["Date"], FormatProvider);
                     NewRemotePropertiesDictionary["LastModified"] = FormatDateISO8601(ContentLastModified.ToUniversalTime());
-                    NewRemotePropertiesDictionary["ETag"] = ((string)ResponseHeaders["ETag"]).Replace("\"", "");
+                    NewRemotePropertiesDictionary["ETag"] = ResponseHeaders["ETag"].Replace("\"", "");
                     NewRemotePropertiesDictionary["Size"] = FileLength;
 
                     if (RequestHeaders.ContainsKey("x-amz-meta-local-date-modified"))
