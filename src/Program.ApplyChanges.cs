@@ -192,8 +192,8 @@ namespace S3Sync
             SortedDictionary<string, object> DownloadAvailableSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
             SortedDictionary<string, object> DownloadGlacierPendingSortedDictionary = new SortedDictionary<string, object>(StringComparer.Ordinal);
 
-            var MySortedDictionaryRemote = new SortedDictionary<string, object>(RenameForBackupRemoteSortedDictionary, StringComparer.OrdinalIgnoreCase);
-            var MySortedDictionaryLocal = new SortedDictionary<string, object>(RenameForBackupLocalSortedDictionary, StringComparer.OrdinalIgnoreCase);
+            var RenameForBackupRemoteIgnoreCase = new SortedDictionary<string, object>(RenameForBackupRemoteSortedDictionary, StringComparer.OrdinalIgnoreCase);
+            var RenameForBackupLocalIgnoreCase = new SortedDictionary<string, object>(RenameForBackupLocalSortedDictionary, StringComparer.OrdinalIgnoreCase);
 
             //Restore Glacier files if requested
             if (DownloadSortedDictionary.Count > 0)
@@ -529,9 +529,9 @@ namespace S3Sync
 
                                         //Rename remote file if necessary
                                         string MyKeyName_local = ConvertLocalPathToKeyName(myKeyValuePair.Key);
-                                        if (MySortedDictionaryRemote.ContainsKey(MyKeyName_local))
+                                        if (RenameForBackupRemoteIgnoreCase.ContainsKey(MyKeyName_local))
                                         {
-                                            if (!RenameForBackupRemoteSortedDictionary.ContainsKey(MyKeyName_local) && MySortedDictionaryRemote.ContainsKey(MyKeyName_local))
+                                            if (!RenameForBackupRemoteSortedDictionary.ContainsKey(MyKeyName_local) && RenameForBackupRemoteIgnoreCase.ContainsKey(MyKeyName_local))
                                             {
                                                 MyKeyName_local = GetKeyNameFromSortedDictionaryIgnoreCase(MyKeyName_local, ref RenameForBackupRemoteSortedDictionary);  //special case for ignore key case
                                             }
@@ -591,9 +591,9 @@ namespace S3Sync
 
                                 //Rename local file if necessary
                                 string myFilePath_local = ConvertKeyNameToLocalPath(myKeyValuePair.Key);
-                                if (MySortedDictionaryLocal.ContainsKey(myFilePath_local))
+                                if (RenameForBackupLocalIgnoreCase.ContainsKey(myFilePath_local))
                                 {
-                                    if (!RenameForBackupLocalSortedDictionary.ContainsKey(myFilePath_local) && MySortedDictionaryLocal.ContainsKey(myFilePath_local))
+                                    if (!RenameForBackupLocalSortedDictionary.ContainsKey(myFilePath_local) && RenameForBackupLocalIgnoreCase.ContainsKey(myFilePath_local))
                                     {
                                         myFilePath_local = GetKeyNameFromSortedDictionaryIgnoreCase(myFilePath_local, ref RenameForBackupLocalSortedDictionary);  //special case for ignore key case
                                     }

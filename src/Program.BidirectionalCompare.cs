@@ -374,9 +374,9 @@ namespace S3Sync
 			// Main loop for compare only with local files.
 			foreach (KeyValuePair<string, object> Local in LocalUpdatesDictionary)
 			{
-				string LocalKeyName2 = Local.Key;
+				string LocalPath = Local.Key;
 				Dictionary<string, object> l = (Dictionary<string, object>)Local.Value;
-				RemoteKeyName = ConvertLocalPathToKeyName(LocalKeyName2);
+				RemoteKeyName = ConvertLocalPathToKeyName(LocalPath);
 
 				// First, let's find out if there's an equivalent file on S3 with a different case (duplicate) or not.
 				foreach (KeyValuePair<string, object> Remote in RemoteUpdatesDictionary)
@@ -411,7 +411,7 @@ namespace S3Sync
 						}
 						else
 						{
-							String tempError = "***Error, a conflict exists. Use the NoTimestampConflictWinner parameter to determine how to resolve the conflict.  LocalFile=" + LocalKeyName2 + "  RemoteFile=" + RemoteKeyName;
+							String tempError = "***Error, a conflict exists. Use the NoTimestampConflictWinner parameter to determine how to resolve the conflict.  LocalFile=" + LocalPath + "  RemoteFile=" + RemoteKeyName;
 							WriteToLog(tempError, 1);
 							WriteToLog("Canceling sync.", 1);
 							ExitCode = -1;
@@ -435,7 +435,7 @@ namespace S3Sync
 						}
 						else
 						{
-							String tempError = "***Error, a conflict exists. Use the NoTimestampConflictWinner parameter to determine how to resolve the conflict.  LocalFile=" + LocalKeyName2 + "  RemoteFile=" + RemoteKeyName;
+							String tempError = "***Error, a conflict exists. Use the NoTimestampConflictWinner parameter to determine how to resolve the conflict.  LocalFile=" + LocalPath + "  RemoteFile=" + RemoteKeyName;
 							WriteToLog(tempError, 1);
 							WriteToLog("Canceling sync.", 1);
 							ExitCode = -1;
@@ -443,8 +443,8 @@ namespace S3Sync
 					}
 					else
 					{
-						if (!LocalKeyName2.EndsWith(LocalFolderDelimiter))
-							CompareFiles(LocalKeyName2, l, RemoteKeyName, r, ref UploadSortedDictionary, ref DownloadSortedDictionary, ref RenameForBackupLocalSortedDictionary, ref RenameForBackupRemoteSortedDictionary, ref DeleteLocalSortedDictionary, ref DeleteRemoteSortedDictionary);
+						if (!LocalPath.EndsWith(LocalFolderDelimiter))
+							CompareFiles(LocalPath, l, RemoteKeyName, r, ref UploadSortedDictionary, ref DownloadSortedDictionary, ref RenameForBackupLocalSortedDictionary, ref RenameForBackupRemoteSortedDictionary, ref DeleteLocalSortedDictionary, ref DeleteRemoteSortedDictionary);
 					}
 				}
 				else

@@ -600,7 +600,7 @@ namespace S3Sync
             }
         }
 
-        static void CheckForExcludeRulesConlicts(ref SortedDictionary<String, Object> IncludedLocalSortedDictionary, ref SortedDictionary<String, Object> IncludedRemoteSortedDictionary)
+        static void CheckForExcludeRulesConflicts(ref SortedDictionary<String, Object> IncludedLocalSortedDictionary, ref SortedDictionary<String, Object> IncludedRemoteSortedDictionary)
         {
             bool ConflictFound = false;
 

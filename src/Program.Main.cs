@@ -1766,7 +1766,7 @@ namespace S3Sync
             {
                 if (ExitCode != -1)
                 {
-                    CheckForExcludeRulesConlicts(ref IncludedLocalSortedDictionary, ref IncludedRemoteSortedDictionary);
+                    CheckForExcludeRulesConflicts(ref IncludedLocalSortedDictionary, ref IncludedRemoteSortedDictionary);
                 }
             }
 

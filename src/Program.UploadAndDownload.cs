@@ -403,7 +403,7 @@ namespace S3Sync
                                 UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[OBJ_MultipartThreadCounter].MultipartIndex = OBJ_PartCounter;
                                 UploadTransferThreadsArray[ThreadIndex].MultipartThreadObjectArray[OBJ_MultipartThreadCounter].Message = "Initiating upload.";
 
-                                string OBJ_PostXML;
+                                string OBJ_QueryString;
                                 string OBJ_RequestURL;
                                 string OBJ_RequestMethod;
                                 bool OBJ_RetBool;
@@ -422,8 +422,8 @@ namespace S3Sync
                                 CalculateHash MyCalculateHashOBJ = new CalculateHash();
                                 REST MyRESTOBJ = new REST();
 
-                                OBJ_PostXML = "?uploadId=" + Uri.EscapeDataString(UploadId) + "&partNumber=" + OBJ_PartCounter;
-                                OBJ_RequestURL = MyRESTOBJ.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, KeyName, OBJ_PostXML);
+                                OBJ_QueryString = "?uploadId=" + Uri.EscapeDataString(UploadId) + "&partNumber=" + OBJ_PartCounter;
+                                OBJ_RequestURL = MyRESTOBJ.BuildS3RequestURL(UseSSL, RequestEndpoint, BucketName, KeyName, OBJ_QueryString);
                                 OBJ_RequestMethod = "PUT";
 
                                 OBJ_MD5Base64 = MyCalculateHashOBJ.CalculateMD5FromFile(LocalFile, OBJ_OffsetStart, OBJ_OffsetEnd);
