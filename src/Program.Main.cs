@@ -1263,7 +1263,7 @@ namespace S3Sync
                         //Special case for when LocalFolderPath is a root directory
                         if (MyFileSystemCaller.GetPathRoot(LocalFolderPath) == LocalFolderPath)
                         {
-                            if ("" != localCacheProperties["LocalFolderPath"].ToString())
+                            if (localCacheProperties["LocalFolderPath"].ToString() != "")
                             {
                                 WriteToLog("The local cache does apply to this run. This sync run as a first time sync. Current LocalFolderPath=" + MyFileSystemCaller.GetDirectoryName(LocalFolderPath).ToLower() + ", cache LocalFolderPath=" + localCacheProperties["LocalFolderPath"].ToString(), 1);
                                 CacheWillBeUsed = false;
